@@ -8,32 +8,6 @@ using GTA.Native;
 using GTA.UI;
 using Self = GTA.Native.Hash;
 
-/// <summary>
-/// Persisted as its int value, so members must keep their order; inserting or reordering would
-/// remap saved states.
-/// </summary>
-public enum DispatcherState
-{
-    NoCorruptDispatcher,
-    OfferReceived,
-    FriendlyActive,
-    NoticedHostile,
-    HostileTrace,
-    Burned,
-    ExtractionAdvantage,
-    Marked,
-    BetrayerLink,
-    Flipped,
-    BlacklistRedeemed,
-    UntrustedNow,
-    CleanupRunner,
-    AngelCutOut,
-    VictorOnSight,
-    TemporaryShield,
-    Expired,
-    Disabled
-}
-
 public static class ViceData
 {
     private static readonly string SAVE_PATH = @"scripts\ViceProgress.bin";

@@ -1,6 +1,7 @@
 using System;
 using GTA;
 using GTA.Native;
+using GTA.UI;
 
 public class ViceHUDSuppressor : Script
 {

@@ -626,7 +626,7 @@ public class ViceTactics : Script
                 return;
             }
 
-            if (ViceData.DispatcherContactState == DispatcherState.NoPhone)
+            if (ViceData.DispatcherContactState == DispatcherState.NoCorruptDispatcher)
             {
                 Notification.Show("~r~No Contact Assigned:~s~ This Burner Phone has no inside dispatcher. Meet The Families at Grove Street ($20,000 Cash).");
                 return;

@@ -415,7 +415,7 @@ public class ViceWanted2 : Script
             {
                 if (playerValid && !playerDead && !playerBusted)
                 {
-                    if (_core.WantedLevel > 0 || _core.InternalState != InternalState.None)
+                    if (_core.WantedLevel > 0 || _core.InternalState != InternalState.Clear)
                     {
                         _sessionProcessedCorpseHandles.Clear();
                         _core.ForceClear("Master wanted system disabled");
@@ -452,7 +452,7 @@ public class ViceWanted2 : Script
                 }
                 // The clear runs only while some state remains. Once the level and state are zero,
                 // the later ticks of the death or arrest pass without work.
-                if (_core.WantedLevel > 0 || _core.InternalState != InternalState.None)
+                if (_core.WantedLevel > 0 || _core.InternalState != InternalState.Clear)
                 {
                     _sessionProcessedCorpseHandles.Clear();
                     _core.ForceClear(playerBusted ? "Player busted" : "Player wasted");
@@ -1616,7 +1616,7 @@ public class ViceWanted2 : Script
         // The Heavy group, the RPG and the grenade launcher count as explosions, not public
         // gunfire.
         bool isExplosive = currentWep != null && (currentWep.Group == WeaponGroup.Heavy || currentWep.Hash == WeaponHash.RPG || currentWep.Hash == WeaponHash.GrenadeLauncher);
-        CrimeType gunType = isExplosive ? CrimeType.Explosion : CrimeType.GunfiredInPublic;
+        CrimeType gunType = isExplosive ? CrimeType.Explosion : CrimeType.DischargeFirearm;
 
         if (_core.ActiveCase == null)
         {
@@ -1883,7 +1883,7 @@ public class ViceWanted2 : Script
                 _processedMeleeContacts.Add(victim.Handle);
 
                 WeaponHash wepHash = currentWep != null ? currentWep.Hash : WeaponHash.Unarmed;
-                CrimeType targetCrime = ViceWantedCore.BladedMeleeWeapons.Contains(wepHash) ? CrimeType.ArmedAssault : CrimeType.Assault;
+                CrimeType targetCrime = ViceWantedCore.BladedMeleeWeapons.Contains(wepHash) ? CrimeType.StabbingContact : CrimeType.Assault;
                 bool isLaw = ViceWantedCore.IsLawEnforcement(victim);
                 // Hitting an officer always counts as PoliceAssault, whatever the weapon.
                 CrimeType finalCrime = isLaw ? CrimeType.PoliceAssault : targetCrime;

@@ -18,6 +18,9 @@ public enum ResponseAgency
     MilitaryExtreme
 }
 
+/// <summary>
+/// Persisted as its int value, so members must keep their order.
+/// </summary>
 public enum DispatcherState
 {
     NoCorruptDispatcher,
