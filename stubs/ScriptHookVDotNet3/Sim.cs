@@ -94,6 +94,10 @@ namespace GTA
         public static string CheatEntered;          // the cheat string entered this frame
         public static readonly Queue<string> Typed = new Queue<string>();
         public static int AimedEntity;              // the entity the player aims at (0 none)
+        public static bool ShotThisFrame;           // the player fired a shot this frame (set by the host)
+        public static bool SpecialAbilityEnabled = true, SpecialAbilityActive; // the player's special ability
+        public static int PlayerMaxArmor = 100;     // the player's max armour (SET/GET_PLAYER_MAX_ARMOUR)
+        public static int HelpFrame = -10;          // the frame help text was last shown (IS_HELP_MESSAGE_ON_SCREEN)
 
         // Controls: pressed this frame, held, disabled this frame.
         public static readonly HashSet<int> Pressed = new HashSet<int>();
@@ -225,6 +229,7 @@ namespace GTA
             Pressed.Clear();
             Disabled.Clear();
             CheatEntered = null;
+            ShotThisFrame = false;
         }
 
         public static void Key(System.Windows.Forms.Keys key, bool down)
