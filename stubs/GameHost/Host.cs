@@ -241,7 +241,7 @@ namespace GameHost
                                 if (kind == "cop")
                                 {
                                     if (e.PedType == 4) e.PedType = 6;
-                                    uint pistol = (uint)WeaponHash.Pistol;
+                                    uint pistol = Hash32(WeaponHash.Pistol);
                                     e.Weapons[pistol] = CopAmmo;
                                     e.CurrentWeapon = pistol;
                                 }
@@ -465,13 +465,17 @@ namespace GameHost
         {
             if (name.Length == 0 || !char.IsLetter(name[0]) || !Enum.TryParse(name, true, out WeaponHash w) || !Enum.IsDefined(typeof(WeaponHash), w))
                 throw new HostError("unknown weapon: " + name);
-            return (uint)w;
+            return Hash32(w);
         }
+
+        /// <summary>A WeaponHash as the world's uint, whatever the enum's underlying type.</summary>
+        private static uint Hash32(WeaponHash w) => unchecked((uint)Convert.ToInt64(w));
 
         private static string WeaponName(uint hash)
         {
             if (hash == 0 || hash == Sim.Unarmed) return "none";
-            return Enum.IsDefined(typeof(WeaponHash), hash) ? ((WeaponHash)hash).ToString() : "0x" + hash.ToString("X8");
+            foreach (WeaponHash w in Enum.GetValues(typeof(WeaponHash))) if (Hash32(w) == hash) return w.ToString();
+            return "0x" + hash.ToString("X8");
         }
 
         private static void SetGroup(SimEntity e, string name)

@@ -289,7 +289,7 @@ namespace GTA
             {
                 _go.Wait();
                 try { _work?.Invoke(); }
-                catch (Exception ex) { Sim.Print($"[error] {_script.GetType().Name}: {ex.GetType().Name}: {ex.Message}"); }
+                catch (Exception ex) when (!(ex is ThreadAbortException)) { Sim.Print($"[error] {_script.GetType().Name}: {ex.GetType().Name}: {ex.Message}"); }
                 _done.Release();
             }
         }
