@@ -213,7 +213,10 @@ namespace GameHost
                         Need(a, 1, 1, "hurt N");
                         int n = Int(a[0], "N");
                         if (n < 0) throw new HostError("hurt: N must not be negative");
+                        int armor = player.Armor;   // N comes off health, not armour
+                        player.Armor = 0;
                         Sim.Damage(player, n, 0, 0);
+                        player.Armor = armor;
                         Sim.Frame();
                         break;
                     }
@@ -275,6 +278,14 @@ namespace GameHost
                         Sim.SetSeat(player, 0, -1);
                         player.Position = veh.Position;
                         player.Velocity = Vector3.Zero;
+                        break;
+                    }
+                case "seat":
+                    {
+                        Need(a, 2, 2, "seat PED VEHICLE");
+                        var ped = Target(a[0]); var veh = Target(a[1]);
+                        if (!ped.IsPed || !veh.IsVehicle) throw new HostError("usage: seat PED VEHICLE");
+                        Sim.SetSeat(ped, veh.Handle, -1);
                         break;
                     }
                 case "shoot":
@@ -373,7 +384,7 @@ namespace GameHost
                             string kind = e.Kind == SimKind.Ped ? "ped" : e.Kind == SimKind.Vehicle ? "vehicle" : "prop";
                             string group = e.RelGroup == 0 ? "none" : Sim.Groups.TryGetValue(e.RelGroup, out var g) ? g : e.RelGroup.ToString(Inv);
                             string task = string.IsNullOrEmpty(e.LastTask) ? "none" : e.LastTask;
-                            Print($"#{e.Handle} {kind} {e.ModelName} {F1(p.X)} {F1(p.Y)} {F1(p.Z)} {(e.Dead ? "dead" : "alive")} group={group} weapon={WeaponName(e.CurrentWeapon)} task={task}");
+                            Print($"#{e.Handle} {kind} {e.ModelName} {F1(p.X)} {F1(p.Y)} {F1(p.Z)} {(e.Dead ? "dead" : "alive")} group={group} weapon={WeaponName(e.CurrentWeapon)} task={task}{(e.Mission ? " mission" : "")}");
                         }
                         break;
                     }
@@ -492,6 +503,9 @@ namespace GameHost
                 case 6: case 27: return "COP";
                 case 29: return "ARMY";
             }
+            if (ped.ModelName.StartsWith("g_m_y_fam")) return "AMBIENT_GANG_FAMILY";
+            if (ped.ModelName.StartsWith("g_m_y_balla")) return "AMBIENT_GANG_BALLAS";
+            if (ped.ModelName.StartsWith("g_m_y_mexgoon")) return "AMBIENT_GANG_MEXICAN";
             return ped.ModelName.Length > 2 && ped.ModelName.Substring(1).StartsWith("_f_") ? "CIVFEMALE" : "CIVMALE";
         }
 
@@ -510,7 +524,7 @@ namespace GameHost
         private void State(SimEntity player)
         {
             var p = Sim.PositionOf(player);
-            Print($"[state] pos {F1(p.X)} {F1(p.Y)} {F1(p.Z)} health {player.Health} armor {player.Armor} wanted {Sim.WantedLevel}");
+            Print($"[state] pos {F1(p.X)} {F1(p.Y)} {F1(p.Z)} health {player.Health} armor {player.Armor} wanted {Sim.WantedLevel} timescale {Sim.TimeScale.ToString(Inv)}");
             var data = Loaded.SelectMany(TypesOf).FirstOrDefault(t => t.Name == "ViceData");
             if (data == null) return;
             string N(string field)
