@@ -13,8 +13,8 @@
 // - Underwater the player's air lasts 10 s from the first time it is asked, else it reads 10.
 // - The special ability turns on when its control is pressed while it is enabled and not disabled.
 // - Camera: field of view 50, third-person view mode 1, aspect ratio 16/9; no pause menu, no fades.
-// - Audio, screen effects, HUD hiding, radar and AI tuning natives have no effect here; the AI
-//   settings are kept in SimEntity.Flags.
+// - Audio, screen effects, radar and AI tuning natives have no effect here; the AI settings are
+//   kept in SimEntity.Flags. A HUD component hidden this frame goes into the draw list ("hide hud N").
 using System;
 using System.Globalization;
 using System.IO;
@@ -345,7 +345,7 @@ namespace GTA.Native
                 case Hash.PLAY_SOUND_FRONTEND:
                 case Hash.START_AUDIO_SCENE:
                 case Hash.STOP_AUDIO_SCENE:
-                case Hash.HIDE_HUD_COMPONENT_THIS_FRAME:
+                case Hash.HIDE_HUD_COMPONENT_THIS_FRAME: Sim.Draw.Add("hide hud " + a.I(0)); return null;
                 case Hash.SET_BIGMAP_ACTIVE:
                 case Hash.SET_POLICE_RADAR_BLIPS: return null;
 
