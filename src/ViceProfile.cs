@@ -42,17 +42,17 @@ public class ViceProfile : Script
         // Net worth sums bank, clean cash, dirty loot and stashed loot. Stashed loot is not listed
         // as a row of its own.
         int totalValue = ViceData.BankBalance + ViceData.CleanCash + ViceData.DirtyLoot + ViceData.StashedLoot;
-        _profileMenu.Add(new NativeItem("Net Worth", $"~g~${totalValue:N0}", "Total combined assets."));
-        _profileMenu.Add(new NativeItem("Bank", $"~b~${ViceData.BankBalance:N0}", "Secured funds."));
-        _profileMenu.Add(new NativeItem("Cash", $"~g~${ViceData.CleanCash:N0}", "Clean cash."));
-        _profileMenu.Add(new NativeItem("Loot", $"~r~${ViceData.DirtyLoot:N0}", "Stolen/Dirty cash."));
-        _profileMenu.Add(new NativeItem("Vice Points", $"~y~{ViceData.VicePoints:N0} VP"));
-        _profileMenu.Add(new NativeItem("Families Rep", $"{ViceData.FamiliesRespect}"));
-        _profileMenu.Add(new NativeItem("Ballas Rep", $"{ViceData.BallasRespect}"));
-        _profileMenu.Add(new NativeItem("Vagos Rep", $"{ViceData.VagosRespect}"));
-        _profileMenu.Add(new NativeItem("Stores Robbed", $"{ViceData.TotalStoresRobbed}"));
-        _profileMenu.Add(new NativeItem("Laundered", $"${ViceData.TotalCashLaundered:N0}"));
-        _profileMenu.Add(new NativeItem("Bribes Used", $"{ViceData.TotalBribesAttempted}"));
+        _profileMenu.Add(new NativeItem("Net Worth", "Total combined assets.", $"~g~${totalValue:N0}"));
+        _profileMenu.Add(new NativeItem("Bank", "Secured funds.", $"~b~${ViceData.BankBalance:N0}"));
+        _profileMenu.Add(new NativeItem("Cash", "Clean cash.", $"~g~${ViceData.CleanCash:N0}"));
+        _profileMenu.Add(new NativeItem("Loot", "Stolen/Dirty cash.", $"~r~${ViceData.DirtyLoot:N0}"));
+        _profileMenu.Add(new NativeItem("Vice Points", "", $"~y~{ViceData.VicePoints:N0} VP"));
+        _profileMenu.Add(new NativeItem("Families Rep", "", $"{ViceData.FamiliesRespect}"));
+        _profileMenu.Add(new NativeItem("Ballas Rep", "", $"{ViceData.BallasRespect}"));
+        _profileMenu.Add(new NativeItem("Vagos Rep", "", $"{ViceData.VagosRespect}"));
+        _profileMenu.Add(new NativeItem("Stores Robbed", "", $"{ViceData.TotalStoresRobbed}"));
+        _profileMenu.Add(new NativeItem("Laundered", "", $"${ViceData.TotalCashLaundered:N0}"));
+        _profileMenu.Add(new NativeItem("Bribes Used", "", $"{ViceData.TotalBribesAttempted}"));
     }
 
     private void OnKeyDown(object sender, System.Windows.Forms.KeyEventArgs e)

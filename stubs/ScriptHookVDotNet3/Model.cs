@@ -7,7 +7,7 @@ namespace GTA
 {
     public struct Model
     {
-        // Names seen through Model(name) or Game.GenerateHash, so a hash can be turned back into its name.
+        // Names seen through Model(name), Game.GenerateHash or Sim.Add, so a hash can be turned back into its name.
         private static readonly Dictionary<int, string> Names = new Dictionary<int, string>();
 
         private static readonly HashSet<string> Helicopters = new HashSet<string> {
@@ -46,7 +46,7 @@ namespace GTA
         public bool IsPlane => Name != null && Planes.Contains(Name);
         public bool IsEmergencyVehicle => Name != null && Emergency.Contains(Name);
 
-        public void Request() { if (IsValid) Sim.Request(Key); }
+        public void Request() { if (IsValid) { Sim.Request(Key); Sim.Unneeded.Remove(Key); } }
 
         public bool Request(int timeout)
         {
@@ -56,7 +56,7 @@ namespace GTA
             return IsLoaded;
         }
 
-        public void MarkAsNoLongerNeeded() { Sim.Requested.Remove(Key); }
+        public void MarkAsNoLongerNeeded() { if (Sim.Requested.ContainsKey(Key)) Sim.Unneeded.Add(Key); }
 
         public static implicit operator Model(string name) => new Model(name);
     }

@@ -6,7 +6,8 @@
 // - A road node is the asked point; model dimensions are one car-sized box (4.5 x 2 x 1.5 m).
 // - A ped dies when its health falls to 100 or below (then reads 0); a vehicle or prop at 0.
 // - A streamed texture dictionary is loaded the frame after its request when its folder is under
-//   textures/; an animation dictionary or a model the frame after its request.
+//   textures/; an animation dictionary or a model the frame after its request. A model marked no
+//   longer needed stays loaded until the next frame unless it is requested again.
 // - Game time moves 33 ms a frame; the in-game clock 30 times faster (a game minute every 2 s).
 using System;
 using System.Collections.Generic;
@@ -113,6 +114,7 @@ namespace GTA
         public static readonly Dictionary<string, int> Requested = new Dictionary<string, int>(); // name -> frame asked
         public static bool IsStreamed(string name) => Requested.TryGetValue(name, out int f) && FrameCount > f;
         public static void Request(string name) { if (!Requested.ContainsKey(name)) Requested[name] = FrameCount; }
+        public static readonly HashSet<string> Unneeded = new HashSet<string>(); // models let go: unloaded at the next frame
         public static bool TxdLoaded(string txd) => IsStreamed("txd:" + txd) && Directory.Exists(Path.Combine(TexturesDir, txd));
 
         // Relationship groups: hash -> name; (a,b) -> relation.
@@ -123,7 +125,7 @@ namespace GTA
 
         public static SimEntity Add(SimKind kind, string model, Vector3 pos, float heading)
         {
-            var e = new SimEntity { Handle = NewHandle(), Kind = kind, ModelName = model.ToLowerInvariant(), ModelHash = HashOf(model), Position = pos, Heading = heading };
+            var e = new SimEntity { Handle = NewHandle(), Kind = kind, ModelName = model.ToLowerInvariant(), ModelHash = Model.Register(model), Position = pos, Heading = heading };
             string m = e.ModelName;
             if (kind == SimKind.Ped)
             {
@@ -216,6 +218,8 @@ namespace GTA
             Draw = new List<string>();
             GameTime += FrameMs;
             FrameCount++;
+            foreach (string n in Unneeded) Requested.Remove(n);
+            Unneeded.Clear();
             Clock = Clock.AddSeconds(FrameMs * 30 / 1000.0);
             var player = PlayerPed;
             if (player != null && RecoverAt >= 0 && GameTime >= RecoverAt)
