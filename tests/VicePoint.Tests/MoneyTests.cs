@@ -205,6 +205,7 @@ namespace VicePoint.Tests
                 Assert.DoesNotContain(g.Run("wait 1500"), l => l.Contains("Bypass Kit Used"));
                 Assert.Contains("[notify] ~g~Bypass Kit Used:~s~ Security disabled.", g.Run("wait 1000"));
                 Assert.Equal(0, g.Get("kits"));
+                Assert.Contains($"task EnterVehicle #{car} Driver", g.State());
                 Assert.DoesNotContain(g.Screen(), l => l.Contains("Use Bypass Kit"));
             }
         }
