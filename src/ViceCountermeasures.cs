@@ -116,6 +116,7 @@ public class ViceCountermeasures : Script
     private ObjectPool _pool;
     private NativeMenu _countermeasuresMenu;
     private NativeMenu _scannerDisplayMenu;
+    private Keys _menuKey = Keys.F9;
 
     public ViceCountermeasures()
     {
@@ -127,11 +128,11 @@ public class ViceCountermeasures : Script
 
         _pool.Add(_countermeasuresMenu);
         _pool.Add(_scannerDisplayMenu);
-        // The scanner readout is reached as a submenu of the main countermeasures menu.
-        _countermeasuresMenu.AddSubMenu(_scannerDisplayMenu);
 
         BuildMenu();
+        try { _menuKey = ScriptSettings.Load(@"scripts\VicePoint.ini").GetValue<Keys>("Keybinds", "CountermeasuresKey", Keys.F9); } catch { _menuKey = Keys.F9; }
         Tick += OnTick;
+        KeyDown += OnKeyDown;
         Log("INIT", "ViceCountermeasures engine initialized. Standalone event logging active.");
     }
 
@@ -220,6 +221,8 @@ public class ViceCountermeasures : Script
             BuildMenu();
         };
         _countermeasuresMenu.Add(scanItem);
+        // The scanner readout is reached as a submenu of the main countermeasures menu.
+        _countermeasuresMenu.AddSubMenu(_scannerDisplayMenu);
     }
 
     private void UpdateScannerIntel()
@@ -753,5 +756,10 @@ public class ViceCountermeasures : Script
 
     private void OnKeyDown(object sender, KeyEventArgs e)
     {
+        if (e.KeyCode != _menuKey) return;
+        bool open = _countermeasuresMenu.Visible || _scannerDisplayMenu.Visible;
+        if (!open) BuildMenu();
+        _countermeasuresMenu.Visible = !open;
+        _scannerDisplayMenu.Visible = false;
     }
 }

@@ -1925,7 +1925,7 @@ public class ViceWanted2 : Script
                 // no longer exists.
                 if (_fleeingWitnessPeds.Contains(w.Handle)) continue;
                 _fleeingWitnessPeds.Add(w.Handle);
-                Function.Call(Hash.TASK_SMART_FLEE_PED, w.Handle, Game.Player.Handle, 100f, -1, false, false);
+                Function.Call(Hash.TASK_SMART_FLEE_PED, w.Handle, Game.Player.Character.Handle, 100f, -1, false, false);
             }
         }
         
@@ -2317,6 +2317,7 @@ public class ViceWanted2 : Script
         {
             // Hold the gate hostage until dwell transpires without consuming evidence-driven jump
             c.ConsumedGates.Remove(gate.Value);
+            c.GateCasualtySnapshot.Remove(gate.Value); c.GateIdentificationSnapshot.Remove(gate.Value);
             return;
         }
 
@@ -2344,7 +2345,7 @@ public class ViceWanted2 : Script
         if (_core.ActiveCase == null) return;
 
         CrimeCase c = _core.ActiveCase;
-        bool faceHidden = Function.Call<int>(Hash.GET_PED_DRAWABLE_VARIATION, player.Handle, 1) != 0;
+        bool faceHidden = Function.Call<int>(Hash.GET_PED_DRAWABLE_VARIATION, player.Handle, 1) != 0 || ViceCountermeasures.IsGhostMaskActive;
 
         // The first report needs gunfire past the report threshold or at least one casualty. The
         // caller must be a witness within 50 m of the crime scene, not of the player.

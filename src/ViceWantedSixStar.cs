@@ -420,10 +420,9 @@ public class ViceWantedSixStar
             _pendingPursuitModels = null;
             try
             {
-                // It spawns 250–350 m ahead, beyond the 280 m despawn distance, so a spawn can be
-                // flushed on the next tick if the road node ends up far away.
+                // It spawns 90–160 m ahead, inside the 280 m despawn distance.
                 GTA.Math.Vector3 spawnPos = FindRoadPositionAhead(player,
-                    250f, 350f, out float heading);
+                    PURSUIT_SPAWN_MIN_DIST, PURSUIT_SPAWN_MAX_DIST, out float heading);
                 if (spawnPos != GTA.Math.Vector3.Zero)
                 {
                     Function.Call(Hash.CLEAR_AREA_OF_VEHICLES, spawnPos.X, spawnPos.Y, spawnPos.Z, 8.0f, false, false, false, false, false);

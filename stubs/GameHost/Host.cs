@@ -305,6 +305,8 @@ namespace GameHost
                         int aimed = Sim.AimedEntity;
                         for (int i = 0; i < n; i++)
                         {
+                            // A trigger is pulled about six times a second: four frames pass between shots.
+                            if (i > 0) { Sim.ShotThisFrame = false; for (int f = 0; f < 4; f++) Sim.Frame(); }
                             player.Weapons.TryGetValue(w, out int ammo);
                             if (ammo <= 0) { Print($"[error] shoot: out of ammo after {i} shots"); break; }
                             player.Weapons[w] = ammo - 1;

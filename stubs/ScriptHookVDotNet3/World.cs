@@ -1,5 +1,6 @@
 // Stand-in for the script host's GTA.World: creating and finding entities and blips in the Sim world.
-// A model must be valid (named) to create an entity from it; creation is immediate.
+// A model must be valid (named) to create an entity from it; creation is immediate, and what a script
+// creates is a mission entity until it is marked no longer needed.
 using System.Collections.Generic;
 using System.Linq;
 using GTA.Math;
@@ -12,7 +13,9 @@ namespace GTA
         {
             string name = Model.NameOf(model.Hash);
             if (model.Hash == 0 || name == null) return null;
-            return Sim.Add(kind, name, position, heading);
+            var e = Sim.Add(kind, name, position, heading);
+            e.Mission = true;
+            return e;
         }
 
         public static Ped CreatePed(Model model, Vector3 position, float heading = 0f)

@@ -99,9 +99,9 @@ namespace VicePoint.Tests
                 Assert.True(Shows(After(g, 200, "key CapsLock", "screen"), "VicePoint/ability_x "));
                 Assert.Contains("timescale 0.25", g.State());
                 g.Run("release RButton", "wait 33");
-                Assert.Contains("timescale 1\n", g.State());
+                Assert.Contains("timescale 1 ", g.State());
                 g.Run("key CapsLock");   // not aiming: no slow motion
-                Assert.Contains("timescale 1\n", g.State());
+                Assert.Contains("timescale 1 ", g.State());
 
                 g.Run("pose underwater");
                 Assert.True(Shows(After(g, 200, "wait 33", "screen"), "VicePoint/oxygen "));
