@@ -2317,7 +2317,8 @@ public class ViceWanted2 : Script
         {
             // Hold the gate hostage until dwell transpires without consuming evidence-driven jump
             c.ConsumedGates.Remove(gate.Value);
-            c.GateCasualtySnapshot.Remove(gate.Value); c.GateIdentificationSnapshot.Remove(gate.Value);
+            c.GateCasualtySnapshot.Remove(gate.Value);
+            c.GateIdentificationSnapshot.Remove(gate.Value);
             return;
         }
 
