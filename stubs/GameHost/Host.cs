@@ -34,24 +34,9 @@ namespace GameHost
 
         private static void Print(string line) => Sim.Print(line);
 
-        /// <summary>Clears the world: entities, blips, scripts, time, clock, controls, streaming, groups.</summary>
-        public static void Reset()
-        {
-            Sim.Entities.Clear(); Sim.Blips.Clear(); Sim.Scripts.Clear();
-            Sim.PlayerHandle = 0; Sim.GameTime = 0; Sim.FrameCount = 0; Sim.TimeScale = 1f;
-            Sim.Clock = new DateTime(2026, 1, 1, 12, 0, 0);
-            Sim.WantedLevel = 0; Sim.PoliceIgnore = false; Sim.DispatchOn.Clear();
-            Sim.Pose = "stand"; Sim.BeingArrested = false; Sim.RecoverAt = -1; Sim.CheatEntered = null;
-            Sim.Typed.Clear(); Sim.AimedEntity = 0; Sim.ShotThisFrame = false;
-            Sim.Pressed.Clear(); Sim.Held.Clear(); Sim.Disabled.Clear();
-            Sim.Draw = new List<string>(); Sim.LastDraw = new List<string>();
-            Sim.Requested.Clear(); Sim.Groups.Clear(); Sim.Relations.Clear();
-        }
-
         /// <summary>Loads scripts/*.dll, creates the player and every Script subclass, runs one frame.</summary>
         public void Start()
         {
-            Reset();
             Sim.Output = _output;
             AppDomain.CurrentDomain.AssemblyResolve -= Resolve;
             AppDomain.CurrentDomain.AssemblyResolve += Resolve;

@@ -12,7 +12,8 @@
 //   textures/DICT/NAME.* of a loaded dictionary) is 64 x 64, a missing one 0 x 0.
 // - Underwater the player's air lasts 10 s from the first time it is asked, else it reads 10.
 // - The special ability turns on when its control is pressed while it is enabled and not disabled.
-// - Camera: field of view 50, third-person view mode 1, aspect ratio 16/9; no pause menu, no fades.
+// - Camera: field of view 50, third-person view mode 1, aspect ratio 16/9; no pause menu, no fades, no help
+//   message on screen (src/ shows none).
 // - Audio, screen effects, radar and AI tuning natives have no effect here; the AI settings are
 //   kept in SimEntity.Flags. A HUD component hidden this frame goes into the draw list ("hide hud N").
 using System;
@@ -290,9 +291,9 @@ namespace GTA.Native
                 case Hash.IS_PAUSE_MENU_ACTIVE:
                 case Hash.IS_SCREEN_FADED_OUT:
                 case Hash.IS_SCREEN_FADING_IN:
-                case Hash.IS_SCREEN_FADING_OUT: return false;
-                case Hash.IS_HELP_MESSAGE_ON_SCREEN: return Sim.FrameCount - Sim.HelpFrame <= 1;
-                case Hash.CLEAR_ALL_HELP_MESSAGES: Sim.HelpFrame = -10; return null;
+                case Hash.IS_SCREEN_FADING_OUT:
+                case Hash.IS_HELP_MESSAGE_ON_SCREEN: return false;
+                case Hash.CLEAR_ALL_HELP_MESSAGES: return null;
 
                 // ---------------- drawing and text ----------------
                 case Hash.BEGIN_TEXT_COMMAND_DISPLAY_TEXT: BeginText("text"); return null;

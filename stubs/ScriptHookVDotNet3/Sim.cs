@@ -98,7 +98,6 @@ namespace GTA
         public static bool ShotThisFrame;           // the player fired a shot this frame (set by the host)
         public static bool SpecialAbilityEnabled = true, SpecialAbilityActive; // the player's special ability
         public static int PlayerMaxArmor = 100;     // the player's max armour (SET/GET_PLAYER_MAX_ARMOUR)
-        public static int HelpFrame = -10;          // the frame help text was last shown (IS_HELP_MESSAGE_ON_SCREEN)
 
         // Controls: pressed this frame, held, disabled this frame.
         public static readonly HashSet<int> Pressed = new HashSet<int>();

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static VicePoint.Tests.GameSession;
 
 namespace VicePoint.Tests
 {
@@ -12,7 +13,6 @@ namespace VicePoint.Tests
 
         private static readonly string[] Shots = { "weapon Pistol 100", "wait 100", "shoot 1", "wait 200", "shoot 1", "wait 200", "shoot 1", "wait 200", "shoot 1", "wait 3000" };
 
-        private static string J(System.Collections.Generic.List<string> lines) => string.Join("\n", lines);
 
         private static GameSession Start(bool vp = true)
         {
@@ -27,21 +27,21 @@ namespace VicePoint.Tests
         {
             using (var g = Start(false))
             {
-                string menu = J(g.Run("key F9"));
+                string menu = Text(g.Run("key F9"));
                 Assert.Contains("[menu] Vice Countermeasures | TACTICAL ELECTRONIC WARFARE", menu);
                 Assert.Contains("Vice Points: ~y~0 VP~s~", menu);
                 Assert.Contains("Signal Jammer (~y~120 VP~s~)  ~y~READY~s~", menu);
                 Assert.Contains("Police Radio Scanner (~y~45 VP~s~)  ~c~[OFFLINE]~s~", menu);
                 Assert.Contains("Police Radio Scanner  >>>", menu);
-                Assert.Contains("Battery: 100% | Status: ~y~READY~s~", J(g.Run("key Down")));
-                Assert.Contains("[menu closed] Vice Countermeasures", J(g.Run("key F9")));
+                Assert.Contains("Battery: 100% | Status: ~y~READY~s~", Text(g.Run("key Down")));
+                Assert.Contains("[menu closed] Vice Countermeasures", Text(g.Run("key F9")));
 
                 g.Run("cheat vp");
-                string on = J(g.Run(Use(1)));
+                string on = Text(g.Run(Use(1)));
                 Assert.Contains("Signal Jammer Online", on);
                 Assert.Contains("Vice Points: ~y~880 VP~s~", on);
                 g.Spawn("ped a_m_y_business_01 5 5 72");
-                Assert.DoesNotContain("reported!", J(g.Run(Shots)));
+                Assert.DoesNotContain("reported!", Text(g.Run(Shots)));
                 Assert.Equal(0, g.Get("wanted"));
                 g.Restart();
                 Assert.Equal(880, g.Get("vp"));
@@ -53,8 +53,8 @@ namespace VicePoint.Tests
         {
             using (var g = new GameSession(dir => System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "scripts\\VicePoint.ini"), "[Keybinds]\nCountermeasuresKey = F10\n")))
             {
-                Assert.DoesNotContain("Vice Countermeasures", J(g.Run("key F9")));
-                Assert.Contains("[menu] Vice Countermeasures", J(g.Run("key F10")));
+                Assert.DoesNotContain("Vice Countermeasures", Text(g.Run("key F9")));
+                Assert.Contains("[menu] Vice Countermeasures", Text(g.Run("key F10")));
             }
         }
 
@@ -63,19 +63,19 @@ namespace VicePoint.Tests
         {
             using (var g = Start(false))
             {
-                Assert.Contains("Insufficient Vice Points.~s~ Requires 120 VP.", J(g.Run(Use(1))));
+                Assert.Contains("Insufficient Vice Points.~s~ Requires 120 VP.", Text(g.Run(Use(1))));
                 g.Run("cheat vp");
-                Assert.Contains("No active crime scene", J(g.Run(Use(5))));
+                Assert.Contains("No active crime scene", Text(g.Run(Use(5))));
                 g.Run("drive " + g.Spawn("vehicle sultan 0 0 72"));
-                Assert.Contains("Cannot Deploy:~s~ Exit vehicle", J(g.Run(Use(1))));
+                Assert.Contains("Cannot Deploy:~s~ Exit vehicle", Text(g.Run(Use(1))));
                 g.Run("leave");
                 Assert.Equal(1000, g.Get("vp"));
 
                 g.Run(Use(1));
-                Assert.Contains("Signal Jammer~s~ is currently operating.", J(g.Run(Use(1))));
+                Assert.Contains("Signal Jammer~s~ is currently operating.", Text(g.Run(Use(1))));
                 g.Run(Use(7));
-                Assert.Contains("SCANNER POWERED OFF", J(g.Run(Use(7))));
-                Assert.Contains("Police Scanner cooling down.~s~ Wait", J(g.Run(Use(7))));
+                Assert.Contains("SCANNER POWERED OFF", Text(g.Run(Use(7))));
+                Assert.Contains("Police Scanner cooling down.~s~ Wait", Text(g.Run(Use(7))));
                 Assert.Equal(1000 - 120 - 45, g.Get("vp"));
             }
         }
@@ -88,14 +88,14 @@ namespace VicePoint.Tests
                 g.Run(Use(1));
                 var end = g.Run("wait 45000");
                 int ending = end.FindIndex(l => l.Contains("SIGNAL JAMMER ENDING"));
-                Assert.True(ending >= 0, J(end));
+                Assert.True(ending >= 0, Text(end));
                 Assert.True(end.FindIndex(l => l.Contains("~y~1~s~")) > ending);
                 Assert.True(end.FindIndex(l => l.Contains("JAMMER BATTERY DOWN")) > ending);
 
-                Assert.Contains("Battery: 0% | Status: ~c~DEPLETED~s~", J(g.Run("key F9", "key Down")));
-                Assert.Contains("Signal Jammer battery depleted.", J(g.Run("key Return", "key F9")));
+                Assert.Contains("Battery: 0% | Status: ~c~DEPLETED~s~", Text(g.Run("key F9", "key Down")));
+                Assert.Contains("Signal Jammer battery depleted.", Text(g.Run("key Return", "key F9")));
                 g.Run("wait 15000");
-                string menu = J(g.Run("key F9", "key Down", "key F9"));
+                string menu = Text(g.Run("key F9", "key Down", "key F9"));
                 int battery = int.Parse(Regex.Match(menu, @"Battery: (\d+)%").Groups[1].Value);
                 Assert.InRange(battery, 5, 15);   // 10 s dead, then 1.5 % a second
                 Assert.Contains("Status: ~y~READY~s~", menu);
@@ -107,20 +107,20 @@ namespace VicePoint.Tests
         {
             using (var g = Start())
             {
-                Assert.Contains("Receiver Inactive", J(g.Run("key F9", "key Up", "key Return", "wait 100", "key F9")));
-                Assert.Contains("Scanner Active", J(g.Run(Use(7))));
-                Assert.Contains("Radio Traffic: Clear", J(g.Run("key F9", "key Up", "key Return", "wait 100", "key F9")));
+                Assert.Contains("Receiver Inactive", Text(g.Run("key F9", "key Up", "key Return", "wait 100", "key F9")));
+                Assert.Contains("Scanner Active", Text(g.Run(Use(7))));
+                Assert.Contains("Radio Traffic: Clear", Text(g.Run("key F9", "key Up", "key Return", "wait 100", "key F9")));
 
                 g.Spawn("ped a_m_y_business_01 5 5 72");
                 g.Run(Shots);
                 g.Run("wait 2000");
-                string readout = J(g.Run(new[] { "key F9", "key Up", "key Return", "wait 100" }.Concat(Enumerable.Repeat("key Down", 6)).ToArray()));
+                string readout = Text(g.Run(new[] { "key F9", "key Up", "key Return", "wait 100" }.Concat(Enumerable.Repeat("key Down", 6)).ToArray()));
                 Assert.Contains("(Shots fired)", readout);
                 Assert.Contains("UNCONFIRMED SUSPECT", readout);
                 Assert.Contains("None Logged", readout);
                 Assert.Contains("Top #", readout);
                 Assert.Contains("X:0 Y:0 Z:72", readout);
-                Assert.Contains("[menu closed] Police Radio Scanner", J(g.Run("key F9")));
+                Assert.Contains("[menu closed] Police Radio Scanner", Text(g.Run("key F9")));
             }
         }
 
@@ -129,16 +129,16 @@ namespace VicePoint.Tests
         {
             using (var g = Start())
             {
-                Assert.Contains("[blip] Spoofed GPS Coordinate 110.0 -180.0 72.0", J(g.Run(Use(2))));
+                Assert.Contains("[blip] Spoofed GPS Coordinate 110.0 -180.0 72.0", Text(g.Run(Use(2))));
                 int victim = g.Spawn("ped a_m_y_business_01 5 5 72");
                 g.Spawn("ped a_m_y_business_01 3 3 72");
                 g.Run(Shots);
                 g.Run("kill " + victim);
-                for (int i = 0; i < 30 && !J(g.Run("wait 500", "near 500")).Contains("s_m_y_cop_01"); i++) { }
+                for (int i = 0; i < 30 && !Text(g.Run("wait 500", "near 500")).Contains("s_m_y_cop_01"); i++) { }
                 g.Run(Use(4));                 // the ghost mask stands the pursuit car down
                 g.Run("player 0 -100 72");     // out of the police AI's 160 m, within the decoy's 300 m
-                Assert.Contains("[blip] Active Decoy Lead 0.0 -320.0 72.0", J(g.Run(Use(6))));
-                Assert.Contains("task=VehicleDriveToCoord 0.0 -320.0 72.0", J(g.Run("wait 5000", "near 500")));
+                Assert.Contains("[blip] Active Decoy Lead 0.0 -320.0 72.0", Text(g.Run(Use(6))));
+                Assert.Contains("task=VehicleDriveToCoord 0.0 -320.0 72.0", Text(g.Run("wait 5000", "near 500")));
             }
         }
 
@@ -151,7 +151,7 @@ namespace VicePoint.Tests
                 int victim = g.Spawn("ped a_m_y_business_01 5 5 72");
                 g.Spawn("ped a_m_y_business_01 3 3 72");
                 g.Run(Shots);
-                string reports = J(g.Run("kill " + victim, "wait 4000"));
+                string reports = Text(g.Run("kill " + victim, "wait 4000"));
                 Assert.Contains("A witness reported your", reports);
                 Assert.DoesNotContain("facial identity", reports);
             }
@@ -159,10 +159,10 @@ namespace VicePoint.Tests
             {
                 g.Run("weapon Pistol 100", "wait 100", "drive " + g.Spawn("vehicle sultan 0 0 72"));
                 g.Spawn("ped a_m_y_business_01 5 5 72");
-                Assert.Contains("Police logged your vehicle (SULTAN", J(g.Run(Shots)));
-                Assert.Contains("Plate Scrambler Online", J(g.Run(Use(3))));
-                Assert.DoesNotContain("Police confirmed your plate", J(g.Run("player 722.5 -1004.2 24.1", "wait 6000")));
-                Assert.Contains("Police confirmed your plate", J(g.Run("wait 40000")));
+                Assert.Contains("Police logged your vehicle (SULTAN", Text(g.Run(Shots)));
+                Assert.Contains("Plate Scrambler Online", Text(g.Run(Use(3))));
+                Assert.DoesNotContain("Police confirmed your plate", Text(g.Run("player 722.5 -1004.2 24.1", "wait 6000")));
+                Assert.Contains("Police confirmed your plate", Text(g.Run("wait 40000")));
             }
         }
 
@@ -172,18 +172,18 @@ namespace VicePoint.Tests
             using (var g = Start())
             {
                 g.Spawn("ped a_m_y_business_01 5 5 72");
-                Assert.Contains("reported!", J(g.Run(Shots)));
+                Assert.Contains("reported!", Text(g.Run(Shots)));
                 g.Run("player 0 40 72");
-                Assert.Contains("Out of Range", J(g.Run(Use(5))));
+                Assert.Contains("Out of Range", Text(g.Run(Use(5))));
                 Assert.Equal(1000, g.Get("vp"));
                 g.Run("player 0 0 72");
-                Assert.Contains("Sanitizing Scene", J(g.Run(Use(5))));
+                Assert.Contains("Sanitizing Scene", Text(g.Run(Use(5))));
                 Assert.Equal(860, g.Get("vp"));
-                Assert.Contains("Sanitization Aborted", J(g.Run("player 0 10 72", "wait 100")));
+                Assert.Contains("Sanitization Aborted", Text(g.Run("player 0 10 72", "wait 100")));
                 g.Run(Use(5));
-                Assert.Contains("Police dropped the case!", J(g.Run("wait 6000")));
+                Assert.Contains("Police dropped the case!", Text(g.Run("wait 6000")));
                 Assert.Equal(0, g.Get("wanted"));
-                Assert.Contains("Evidence Wipe Kit cooling down.", J(g.Run(Use(5))));
+                Assert.Contains("Evidence Wipe Kit cooling down.", Text(g.Run(Use(5))));
             }
         }
     }

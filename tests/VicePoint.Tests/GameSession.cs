@@ -57,7 +57,7 @@ namespace VicePoint.Tests
             return quit;
         }
 
-        public string State() => string.Join("\n", Run("state"));
+        public string State() => Text(Run("state"));
         public List<string> Screen() => Run("screen");
 
         public static int Money(string state, string name)
@@ -77,7 +77,9 @@ namespace VicePoint.Tests
         }
 
         public string Ini(string name) => File.ReadAllText(Path.Combine(GameDir, "scripts\\" + name));
-        public bool Has(string text) => Lines.Any(l => l.Contains(text));
+        public bool Has(string text) => Shows(Lines, text);
+        public static bool Shows(List<string> lines, string what) => lines.Any(l => l.Contains(what));
+        public static string Text(List<string> lines) => string.Join("\n", lines);
 
         private void Unload()
         {

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
+using static VicePoint.Tests.GameSession;
 
 namespace VicePoint.Tests
 {
@@ -12,7 +13,6 @@ namespace VicePoint.Tests
     /// </summary>
     public class HudTests
     {
-        private static bool Shows(List<string> screen, string what) => screen.Any(l => l.Contains(what));
 
         private static List<string> After(GameSession g, int realMs, params string[] commands)
         {

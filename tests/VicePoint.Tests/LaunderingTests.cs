@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static VicePoint.Tests.GameSession;
 
 namespace VicePoint.Tests
 {
@@ -10,7 +11,6 @@ namespace VicePoint.Tests
         private const string AtFence = "player 84.3 -1959.4 20.8";
         private const string AtDog = "player 89.3 -1959.4 20.8";
 
-        private static string Text(System.Collections.Generic.List<string> lines) => string.Join("\n", lines);
         private static string Open(GameSession g) => Text(g.Run("key E", "wait 100"));
         /// <summary>Moves the menu selection down N items and activates it.</summary>
         private static string Pick(GameSession g, int downs) => Text(g.Run(Enumerable.Repeat("key Down", downs).Concat(new[] { "key Return", "wait 100" }).ToArray()));

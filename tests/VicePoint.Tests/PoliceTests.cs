@@ -4,12 +4,12 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
+using static VicePoint.Tests.GameSession;
 
 namespace VicePoint.Tests
 {
     public class PoliceTests
     {
-        private static string Text(List<string> lines) => string.Join("\n", lines);
         private static string Of(List<string> near, int handle)
         {
             var line = near.SingleOrDefault(l => l.StartsWith($"#{handle} "));

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
+using static VicePoint.Tests.GameSession;
 
 namespace VicePoint.Tests
 {
@@ -21,7 +21,7 @@ namespace VicePoint.Tests
             return g;
         }
 
-        private static int Wanted(GameSession g) => int.Parse(Regex.Match(g.State(), @"wanted (\d+)").Groups[1].Value);
+        private static int Wanted(GameSession g) => g.Get("wanted");
 
         /// <summary>Waits in 495 ms steps (15 frames) until the wanted level is reached; returns the ms waited.</summary>
         private static int WaitForWanted(GameSession g, int level, int maxMs)
@@ -32,7 +32,6 @@ namespace VicePoint.Tests
             return waited;
         }
 
-        private static bool Shows(List<string> lines, string what) => lines.Any(l => l.Contains(what));
 
         [Fact]
         public void CrimesAreDetectedAndNamedInTheReport()
