@@ -119,7 +119,7 @@ namespace GameHost
             line = line.Trim();
             if (line.StartsWith("#")) return "";
             for (int i = 1; i < line.Length; i++)
-                if (line[i] == '#' && char.IsWhiteSpace(line[i - 1])) return line.Substring(0, i).Trim();
+                if (line[i] == '#' && char.IsWhiteSpace(line[i - 1]) && !(i + 1 < line.Length && char.IsDigit(line[i + 1]))) return line.Substring(0, i).Trim();
             return line;
         }
 
@@ -292,6 +292,7 @@ namespace GameHost
                         {
                             // A trigger is pulled about six times a second: four frames pass between shots.
                             if (i > 0) { Sim.ShotThisFrame = false; for (int f = 0; f < 4; f++) Sim.Frame(); }
+                            if (Sim.Blocked((int)GTA.Control.Attack)) { Print("[shoot] no shot: a script disables Attack"); break; }
                             player.Weapons.TryGetValue(w, out int ammo);
                             if (ammo <= 0) { Print($"[error] shoot: out of ammo after {i} shots"); break; }
                             player.Weapons[w] = ammo - 1;

@@ -113,7 +113,7 @@ namespace GTA
         private WeaponGroup Group => P == null ? WeaponGroup.Unarmed : WeaponGroups.Of(P.CurrentWeapon);
 
         /// <summary>The player shoots while Attack is held with a gun out, or on a frame the host fired a shot; other peds' shooting is not simulated.</summary>
-        public bool IsShooting => IsLivePlayer && Group != WeaponGroup.Unarmed && Group != WeaponGroup.Melee && (Game.IsControlPressed(Control.Attack) || Sim.ShotThisFrame);
+        public bool IsShooting => IsLivePlayer && Group != WeaponGroup.Unarmed && Group != WeaponGroup.Melee && (Game.IsControlPressed(Control.Attack) && !Sim.Blocked((int)Control.Attack) || Sim.ShotThisFrame);
         public bool IsReloading => false;
         public bool IsInCover => IsLivePlayer && Sim.Pose == "cover";
         public bool IsSwimmingUnderWater => IsLivePlayer && Sim.Pose == "underwater";

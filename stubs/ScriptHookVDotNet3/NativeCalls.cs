@@ -56,7 +56,7 @@ namespace GTA.Native
         private static void BeginText(string kind) { _textKind = kind; _text.Clear(); }
         private static string EndText() { string s = _text.ToString(); _textKind = null; _text.Clear(); return s; }
 
-        private static bool Aiming => Sim.Held.Contains((int)Control.Aim);
+        private static bool Aiming => Sim.Held.Contains((int)Control.Aim) && !Sim.Blocked((int)Control.Aim);
 
         internal static object Invoke(Hash hash, InputArgument[] arguments)
         {

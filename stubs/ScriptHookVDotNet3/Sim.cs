@@ -9,6 +9,7 @@
 //   textures/; an animation dictionary or a model the frame after its request. A model marked no
 //   longer needed stays loaded until the next frame unless it is requested again.
 // - Game time moves 33 ms a frame; the in-game clock 30 times faster (a game minute every 2 s).
+// - A control a script disabled this frame or the last does not act: no shot, no aim. Scripts still read it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -99,10 +100,12 @@ namespace GTA
         public static bool SpecialAbilityEnabled = true, SpecialAbilityActive; // the player's special ability
         public static int PlayerMaxArmor = 100;     // the player's max armour (SET/GET_PLAYER_MAX_ARMOUR)
 
-        // Controls: pressed this frame, held, disabled this frame.
+        // Controls: pressed this frame, held, disabled this frame and in the last frame.
         public static readonly HashSet<int> Pressed = new HashSet<int>();
         public static readonly HashSet<int> Held = new HashSet<int>();
         public static readonly HashSet<int> Disabled = new HashSet<int>();
+        public static readonly HashSet<int> LastDisabled = new HashSet<int>();
+        public static bool Blocked(int control) => Disabled.Contains(control) || LastDisabled.Contains(control);
 
         // Drawing: this frame's list and the last complete frame's.
         public static List<string> Draw = new List<string>();
@@ -230,6 +233,8 @@ namespace GTA
             foreach (var s in Scripts.ToList()) s.Runner.Run(s.RaiseTick);
             LastDraw = Draw;
             Pressed.Clear();
+            LastDisabled.Clear();
+            LastDisabled.UnionWith(Disabled);
             Disabled.Clear();
             CheatEntered = null;
             ShotThisFrame = false;
@@ -238,7 +243,7 @@ namespace GTA
         public static void Key(System.Windows.Forms.Keys key, bool down)
         {
             var args = new System.Windows.Forms.KeyEventArgs(key);
-            foreach (var s in Scripts.ToList()) s.Runner.Run(() => s.RaiseKey(down, args));
+            foreach (var s in Scripts.ToList()) s.Runner.RunKey(() => s.RaiseKey(down, args));
         }
 
         public static void Abort()
@@ -255,6 +260,7 @@ namespace GTA
         private Action _work;
         private int _waitUntil = -1;
         private bool _waiting;
+        private readonly Queue<Action> _keys = new Queue<Action>();
         private readonly Script _script;
 
         internal ScriptRunner(Script script)
@@ -277,6 +283,13 @@ namespace GTA
             _done.Wait();
         }
 
+        /// <summary>Raises a key; a script inside Wait keeps it and gets it once it resumes, after the work it was doing.</summary>
+        public void RunKey(Action work)
+        {
+            if (_waiting) _keys.Enqueue(work);
+            else Run(work);
+        }
+
         internal void WaitFor(int ms)
         {
             _waitUntil = Sim.GameTime + ms;
@@ -291,10 +304,16 @@ namespace GTA
             while (true)
             {
                 _go.Wait();
-                try { _work?.Invoke(); }
-                catch (Exception ex) when (!(ex is ThreadAbortException)) { Sim.Print($"[error] {_script.GetType().Name}: {ex.GetType().Name}: {ex.Message}"); }
+                Invoke(_work);
+                while (_keys.Count > 0) Invoke(_keys.Dequeue());
                 _done.Release();
             }
+        }
+
+        private void Invoke(Action work)
+        {
+            try { work?.Invoke(); }
+            catch (Exception ex) when (!(ex is ThreadAbortException)) { Sim.Print($"[error] {_script.GetType().Name}: {ex.GetType().Name}: {ex.Message}"); }
         }
     }
 }

@@ -25,7 +25,7 @@ namespace VicePoint.Tests
         {
             using (var g = new GameSession())
             {
-                var s = g.Run("weapon Pistol", "wait 100", "screen");
+                var s = g.Run("key Return", "weapon Pistol", "wait 100", "screen");
                 Assert.Equal(3, s.Count(l => l.Contains("sprite VicePoint/cross_line ")));
                 Assert.Contains("[screen] hide hud 14", s);
                 Assert.Equal(2, g.Run("weapon PumpShotgun", "wait 33", "screen").Count(l => l.Contains("sprite VicePoint/cross_par ")));
@@ -49,7 +49,7 @@ namespace VicePoint.Tests
             {
                 // A sniper keeps the stock reticle, yet still gets hit markers.
                 int a = g.Spawn("ped a_m_y_business_01 0 5 72"), b = g.Spawn("ped a_m_y_business_01 1 5 72");
-                var s = g.Run("weapon SniperRifle", "shoot 1 " + a, "wait 66", "screen");
+                var s = g.Run("key Return", "weapon SniperRifle", "shoot 1 " + a, "wait 66", "screen");
                 Assert.True(Shows(s, "VicePoint/x_white ") && !Shows(s, "VicePoint/cross") && !Shows(s, "hide hud 14"));
                 // A plain hit does not downgrade a head-shot marker still showing.
                 Assert.True(Shows(g.Run("wait 500", "shoot 1 " + a + " head", "shoot 1 " + b, "wait 66", "screen"), "VicePoint/x_red "));

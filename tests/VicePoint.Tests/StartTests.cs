@@ -25,10 +25,13 @@ namespace VicePoint.Tests
         {
             using (var g = new GameSession())
             {
-                var screen = string.Join("\n", g.Run("wait 100", "screen"));
+                int ped = g.Spawn("ped a_m_y_business_01 5 5 72");
+                var screen = string.Join("\n", g.Run("wait 100", "weapon Pistol", "screen"));
                 Assert.Contains("VicePoint v0.2.0 — WIP Notice", screen);
                 Assert.Contains("Press [ENTER] to Acknowledge", screen);
+                Assert.Contains("[shoot] no shot: a script disables Attack", g.Run($"shoot 1 {ped} head"));
                 Assert.Contains("[notify] ~g~[VicePoint]~s~ v0.2.0 initialized successfully.", g.Run("key Return"));
+                Assert.Contains(" dead ", GameSession.Text(g.Run($"shoot 1 {ped} head", "near 20")));
                 Assert.Contains("ShowWipNotice = False", g.Ini("VicePoint.ini"));
                 g.Restart();
                 Assert.DoesNotContain(g.Run("wait 100", "screen"), l => l.Contains("WIP Notice"));
