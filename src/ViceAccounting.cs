@@ -234,6 +234,7 @@ public class VicePointsManager : Script
             ViceData.Save();
             Log("SHUTDOWN_SAVE", "Pending VP state flushed to disk on script unload.");
         }
+        ViceLogger.Flush();
     }
 }
 
@@ -480,5 +481,6 @@ public class ViceTelemetry : Script
         // keep the process alive.
         _isRunning = false;
         Log("SHUTDOWN", "Telemetry monitor safely terminated.");
+        ViceLogger.Flush();
     }
 }

@@ -236,5 +236,6 @@ public class ViceCrashInterceptor : Script
         // logging the line fails.
         DumpFlightRecorder();
         Log("STATUS", "Interceptor aborted. Flight recorder dump saved.");
+        ViceLogger.Flush();
     }
 }

@@ -241,10 +241,10 @@ public class ViceLaundering : Script
 
         // Baseline: year 2010
         int yearsSince = Math.Max(0, year - 2010);
-        // This is a comparable minute count for timers. It uses 525,600 minutes per year (365
-        // days), 44,640 per month (31 days) and 1,440 per day. Years before 2010 count as zero. A
-        // 24h delay is +1440, four hours is +240.
-        return (yearsSince * 525600) + (month * 44640) + (day * 1440) + (hours * 60) + minutes;
+        // This is a comparable minute count for timers: the real minutes since 1 January 2010, by
+        // the calendar (the month counts from 0). Years before 2010 count as 2010. A 24h delay is
+        // +1440, four hours is +240.
+        return (int)(new DateTime(2010 + yearsSince, month + 1, day, hours, minutes, 0) - new DateTime(2010, 1, 1)).TotalMinutes;
     }
 
     private void DrawText3D(Vector3 pos, string text)

@@ -93,7 +93,7 @@ public static class ViceLogger
             // Checked again under the lock so two racing callers can't start two writers.
             if (_writerThread != null) return;
             // A background thread doesn't keep the process alive, so lines queued since the last
-            // drain are lost at exit unless Flush runs.
+            // drain are lost at exit unless Flush runs; the scripts' Aborted handlers run it.
             _writerThread = new Thread(WriterLoop)
             {
                 IsBackground = true,

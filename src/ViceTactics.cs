@@ -139,6 +139,7 @@ public class ViceTactics : Script
         // The decoy blip is a world object, so it is removed on unload as well. Otherwise the
         // marker would stay on the map after the script is gone.
         if (_decoyBlip != null && _decoyBlip.Exists()) _decoyBlip.Delete();
+        ViceLogger.Flush();
     }
 
     public static void LogDispatcher(string tag, string message)

@@ -397,6 +397,7 @@ public class ViceWanted2 : Script
 
         // Each cleanup step is wrapped separately, so a failure in one still lets the next run.
         try { _sixStarResponse.OnScriptAborted(); } catch { }
+        ViceLogger.Flush();
     }
 
     private void OnTick(object sender, EventArgs e)

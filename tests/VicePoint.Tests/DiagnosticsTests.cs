@@ -41,9 +41,9 @@ namespace VicePoint.Tests
                 int ped = g.Spawn("ped a_m_y_business_01 3 3 72");
                 g.Run("kill " + ped, "wait 60000");
                 Assert.DoesNotContain(g.Screen(), l => l.Contains("Live Telemetry"));
-                g.Run("quit");
-                Settle(g);
-
+                g.Run("quit");                                   // every line is on disk when quit returns
+                Assert.Contains("[STATUS] Interceptor aborted. Flight recorder dump saved.", Log(g, "ViceCrashInterceptor.log"));
+                Assert.Contains("[SHUTDOWN] Telemetry monitor safely terminated.", Log(g, "ViceTelemetry.log"));
                 Assert.InRange(Count(Log(g, "ViceWanted2.log"), "[WATCHDOG] Wanted=0 | Case=#"), 59, 62);
                 Assert.Contains("[INIT]", Log(g, "ViceDispatcher.log"));
                 Assert.Contains("[INIT]", Log(g, "ViceCountermeasures.log"));

@@ -40,7 +40,8 @@ namespace VicePoint.Tests
         {
             using (var g = new GameSession())
             {
-                g.Run("cheat vm", AtFence, "wait 100");
+                g.Run("clock +1392", "cheat vm", AtFence, "wait 100");     // 28 February, 12:00: the wire clears on 1 March
+
                 Assert.Contains("Fence Fee: 20.0% (Rep: 0) | Dirty Loot: $10,000", Open(g));
                 g.Run("type");
                 Assert.Contains("Amount: ~y~$10,000~s~", Pick(g, 2));          // empty answer: unchanged
