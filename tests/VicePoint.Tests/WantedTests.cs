@@ -23,6 +23,15 @@ namespace VicePoint.Tests
 
         private static int Wanted(GameSession g) => g.Get("wanted");
 
+        /// <summary>A witness 7 m away sees three pistol shots; the level reaches one star.</summary>
+        private static void ShotsReportedToOneStar(GameSession g)
+        {
+            g.Spawn("ped a_m_y_business_01 5 5 72");
+            g.Run("weapon Pistol");
+            g.Run(ThreeShots);
+            WaitForWanted(g, 1, 10000);
+        }
+
         /// <summary>Waits in 495 ms steps (15 frames) until the wanted level is reached; returns the ms waited.</summary>
         private static int WaitForWanted(GameSession g, int level, int maxMs)
         {
@@ -84,10 +93,7 @@ namespace VicePoint.Tests
         {
             using (var g = New())
             {
-                g.Spawn("ped a_m_y_business_01 5 5 72");
-                g.Run("weapon Pistol");
-                g.Run(ThreeShots);
-                WaitForWanted(g, 1, 10000);
+                ShotsReportedToOneStar(g);
                 g.Spawn("cop s_m_y_cop_01 10 0 72");
                 var seen = g.Run("hold RButton", "wait 3000", "release RButton");
                 Assert.Contains("[notify] Police spotted you. Pursuit resumed.", seen);
@@ -103,10 +109,7 @@ namespace VicePoint.Tests
         {
             using (var g = New())
             {
-                g.Spawn("ped a_m_y_business_01 5 5 72");
-                g.Run("weapon Pistol");
-                g.Run(ThreeShots);
-                WaitForWanted(g, 1, 10000);
+                ShotsReportedToOneStar(g);
                 g.Spawn("cop s_m_y_cop_01 10 0 72");
                 g.Run("wait 500", "shoot 1");                                          // attacks police in sight
                 // The 1 -> 2 step waits for 20 s at 1 star.
@@ -133,10 +136,7 @@ namespace VicePoint.Tests
         {
             using (var g = New())
             {
-                g.Spawn("ped a_m_y_business_01 5 5 72");
-                g.Run("weapon Pistol");
-                g.Run(ThreeShots);
-                WaitForWanted(g, 1, 10000);
+                ShotsReportedToOneStar(g);
                 var run = g.Run("wait 30000");                                         // only the clothing is known
                 Assert.DoesNotContain("[notify] Wanted level increased to 2 Stars.", run);
                 Assert.DoesNotContain("[notify] Police found no suspect. Case closed.", run);
@@ -208,10 +208,7 @@ namespace VicePoint.Tests
         {
             using (var g = New())
             {
-                g.Spawn("ped a_m_y_business_01 5 5 72");
-                g.Run("weapon Pistol");
-                g.Run(ThreeShots);
-                WaitForWanted(g, 1, 10000);
+                ShotsReportedToOneStar(g);
                 g.Spawn("vehicle sultan 0 3 72");                                      // its trunk is 1 m from the player
                 Assert.True(Shows(g.Run("wait 500", "screen"), "[~g~E~w~] Change Outfit (Disguise)"));
                 Assert.Contains("[notify] Disguise worked. Description cleared.", g.Run("key E", "wait 1500"));
