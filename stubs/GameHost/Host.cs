@@ -512,7 +512,7 @@ namespace GameHost
         private void State(SimEntity player)
         {
             var p = Sim.PositionOf(player);
-            Print($"[state] pos {F1(p.X)} {F1(p.Y)} {F1(p.Z)} health {player.Health} armor {player.Armor} wanted {Sim.WantedLevel} timescale {Sim.TimeScale.ToString(Inv)} task {(player.LastTask == "" ? "none" : player.LastTask)}");
+            Print($"[state] pos {F1(p.X)} {F1(p.Y)} {F1(p.Z)} health {player.Health} armor {player.Armor} wanted {Sim.WantedLevel} timescale {Sim.TimeScale.ToString(Inv)} policeignore {(Sim.PoliceIgnore ? "on" : "off")} task {(player.LastTask == "" ? "none" : player.LastTask)}");
             var data = Loaded.SelectMany(TypesOf).FirstOrDefault(t => t.Name == "ViceData");
             if (data == null) return;
             string N(string field)

@@ -78,7 +78,7 @@ namespace GTA.Native
                 case Hash.SET_PED_ARMOUR:
                     if ((e = a.E(0)) != null) e.Armor = System.Math.Max(0, e == player ? System.Math.Min(a.I(1), Sim.PlayerMaxArmor) : a.I(1));
                     return null;
-                case Hash.GET_PED_SOURCE_OF_DEATH: return a.E(0)?.KillerHandle ?? 0;
+                case Hash.GET_PED_SOURCE_OF_DEATH: return a.E(0) is SimEntity d && d.IsPed ? d.KillerHandle : 0;
                 case Hash.GET_PED_CAUSE_OF_DEATH: return unchecked((int)(a.E(0)?.DeathWeapon ?? 0));
                 case Hash.GET_PED_LAST_DAMAGE_BONE:
                     e = a.E(0);
