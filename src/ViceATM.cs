@@ -83,13 +83,14 @@ public class ViceATM : Script
             Ped player = Game.Player.Character;
             if (player == null || !player.Exists() || player.IsDead) return;
 
-            // The hotkey toggles the menu, but it does not check for a nearby ATM. Only the E
-            // prompt path in OnTick requires one.
+            // The hotkey toggles the menu. Like the E prompt in OnTick, it opens it only within
+            // 1.8 m of an ATM.
             if (_atmMenu.Visible)
             {
                 _atmMenu.Visible = false;
                 return;
             }
+            if (FindNearbyAmbientAtm(player.Position, 1.8f) == null) return;
 
             BuildMenu();
             _atmMenu.Visible = true;

@@ -194,6 +194,7 @@ public class ViceLaundering : Script
     private bool _ambushIsBankTransfer = false;
     private int _ambushGangIndex = -1;
     private List<Ped> _ambushers = new List<Ped>();
+    private List<Blip> _ambushBlips = new List<Blip>();
 
     public ViceLaundering()
     {
@@ -751,9 +752,9 @@ public class ViceLaundering : Script
             bool isFence = false;
             for (int f = 0; f < _fences.Count; f++)
             {
-                // Fences are skipped so that E near a fence opens its menu instead of counting as
-                // a greeting.
-                if (_fences[f].FencePed == ped) { isFence = true; break; }
+                // Fences and their dogs are skipped so that E near them opens their menus instead
+                // of counting as a greeting.
+                if (_fences[f].FencePed == ped || _fences[f].DogPed == ped) { isFence = true; break; }
             }
             if (isFence) continue;
 
@@ -766,8 +767,8 @@ public class ViceLaundering : Script
 
             if (gangIndex != -1)
             {
-                // Guard dogs are put in the gang relationship groups when spawned, so they land
-                // here too. They get the pet prompt, drawn lower.
+                // A dog in a gang relationship group (fence dogs are skipped above) gets the pet
+                // prompt, drawn lower.
                 bool isDog = Function.Call<int>(Hash.GET_PED_TYPE, ped.Handle) == (int)PedType.Animal;
                 string prompt = isDog ? "[~g~E~w~] Pet Guard Dog" : "[~g~E~w~] Greet Gang Member";
                 DrawText3D(ped.Position + new Vector3(0f, 0f, isDog ? 0.5f : 1.0f), prompt);
@@ -1308,6 +1309,7 @@ public class ViceLaundering : Script
                     b.Color = BlipColor.Red;
                     b.Scale = 0.7f;
                     b.Name = "Rival Hijacker";
+                    _ambushBlips.Add(b);
                 }
                 _ambushers.Add(rival);
             }
@@ -1326,6 +1328,10 @@ public class ViceLaundering : Script
         _ambushGangIndex = -1;
         _ambushLootAmount = 0;
         _ambushIsBankTransfer = false;
+        // The rivals lose their blips and are released, so the game can clean them up.
+        foreach (Blip b in _ambushBlips) if (b.Exists()) b.Delete();
+        _ambushBlips.Clear();
+        foreach (Ped rival in _ambushers) if (rival != null && rival.Exists()) rival.MarkAsNoLongerNeeded();
         _ambushers.Clear();
 
         // Restore player's original group hash
@@ -1401,5 +1407,6 @@ public class ViceLaundering : Script
 
         if (_chopShopPed != null && _chopShopPed.Exists()) _chopShopPed.Delete();
         if (_chopShopBlip != null && _chopShopBlip.Exists()) _chopShopBlip.Delete();
+        if (_ambushActive) ClearAmbush();
     }
 }

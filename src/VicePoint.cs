@@ -152,14 +152,14 @@ public class VicePoint : Script
             currentWeapon.Group == WeaponGroup.MG ||
             currentWeapon.Group == WeaponGroup.AssaultRifle;
 
-        if (isSupportedWeapon)
+        bool inVehicle = player.IsInVehicle();
+        if (isSupportedWeapon && (!inVehicle || (EnableVehicleCross && (currentWeapon.Group == WeaponGroup.Pistol || currentWeapon.Group == WeaponGroup.SMG))))
         {
-            // The stock reticle is hidden only for groups that get a custom crosshair. Other
-            // weapons keep the game's own.
+            // The stock reticle is hidden only where a custom crosshair is drawn: for these groups
+            // on foot, and for pistols and SMGs in a vehicle. Other weapons keep the game's own.
             Function.Call(Hash.HIDE_HUD_COMPONENT_THIS_FRAME, 14);
         }
 
-        bool inVehicle = player.IsInVehicle();
         bool isDriveBy = false;
         if (inVehicle)
         {

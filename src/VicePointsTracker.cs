@@ -71,10 +71,11 @@ public class VicePointsTracker : Script
                 int handle = veh.Handle;
                 if (_processedEntities.Contains(handle)) continue;
 
-                int killer = Function.Call<int>(Hash.GET_PED_SOURCE_OF_DEATH, handle);
-                // A wreck within 20 m of the player is awarded even when the player is not
-                // recorded as its source of death.
-                if (killer == player.Handle || veh.Position.DistanceTo(player.Position) < 20.0f)
+                // A vehicle has no source of death, so a wreck the player damaged is the player's.
+                // A wreck within 20 m of the player is awarded even when the player did not
+                // damage it.
+                bool damagedByPlayer = Function.Call<bool>(Hash.HAS_ENTITY_BEEN_DAMAGED_BY_ENTITY, handle, player.Handle, true);
+                if (damagedByPlayer || veh.Position.DistanceTo(player.Position) < 20.0f)
                 {
                     _processedEntities.Add(handle);
                     VicePointsManager.AwardVehicleDestruction(veh);

@@ -20,6 +20,7 @@ public class ViceStore : Script
     private ObjectPool _pool;
     private NativeMenu _actionMenu;
     private NativeMenu _storeMenu;
+    private readonly List<Blip> _blips = new List<Blip>();
     
     // Robbery Tracking
     private bool _isRobbing = false;
@@ -64,6 +65,7 @@ public class ViceStore : Script
             Blip blip = World.CreateBlip(loc);
             if (blip != null)
             {
+                _blips.Add(blip);
                 blip.Sprite = BlipSprite.Store;
                 blip.Color = BlipColor.Green;
                 blip.Name = "Convenience Store";
@@ -72,6 +74,7 @@ public class ViceStore : Script
         }
 
         Tick += OnTick;
+        Aborted += (s, e) => { foreach (var b in _blips) if (b.Exists()) b.Delete(); };
     }
 
     private void SetupMenus()
@@ -327,7 +330,7 @@ public class ViceStore : Script
             else
             {
                 // Aiming a weapon at the clerk starts a robbery
-                bool isAiming = Game.IsControlPressed(GTA.Control.Aim) || Native.Function.Call<bool>(Hash.IS_PLAYER_FREE_AIMING, player.Handle);
+                bool isAiming = Game.IsControlPressed(GTA.Control.Aim) || Native.Function.Call<bool>(Hash.IS_PLAYER_FREE_AIMING, Game.Player);
                 // Unarmed and melee weapons cannot start a robbery. ProcessStoreRobbery uses the
                 // same rule to decide whether the robbery keeps progressing.
                 bool hasWeapon = player.Weapons.Current.Group != WeaponGroup.Unarmed && player.Weapons.Current.Group != WeaponGroup.Melee;
@@ -405,7 +408,7 @@ public class ViceStore : Script
         bool isFacingClerk = Vector3.Dot(player.ForwardVector, dirToClerk) > 0.35f;
 
         // Robbery ticks only progress when actively facing the clerk, aiming, AND holding a non-melee weapon
-        if ((Game.IsControlPressed(GTA.Control.Aim) || Native.Function.Call<bool>(Hash.IS_PLAYER_FREE_AIMING, player.Handle)) && isFacingClerk && currentWeaponArmed)
+        if ((Game.IsControlPressed(GTA.Control.Aim) || Native.Function.Call<bool>(Hash.IS_PLAYER_FREE_AIMING, Game.Player)) && isFacingClerk && currentWeaponArmed)
         {
             // Check Hostile outcome
             if (_clerkState == ClerkState.Hostile)
@@ -434,9 +437,11 @@ public class ViceStore : Script
                         _alarmTripped = true;
                     }
                     // Clearing the pool also keeps the auto-finish check from firing, because it
-                    // needs a pool above zero. EndRobbery still counts the store as robbed and
-                    // starts the cooldown if any cash was taken earlier.
+                    // needs a pool above zero. No cash was taken, so EndRobbery starts no cooldown:
+                    // it starts here, or the next tick of aiming would start a new robbery and
+                    // disarm the clerk.
                     _activeRobberyPool = 0; // Cancel the robbery
+                    _robberyCooldown = Game.GameTime + 90000;
                     EndRobbery("~r~Robbery Failed:~s~ The clerk fought back!");
                 }
                 // A hostile clerk never hands over cash, so the payout and hands-up steps below

@@ -178,11 +178,9 @@ public class AsyncModelSet
     {
         foreach (var model in _models)
         {
-            // Only models that finished loading are released.
-            if (model.IsLoaded)
-            {
-                model.MarkAsNoLongerNeeded();
-            }
+            // Every model is released, loaded or not, so a request still streaming is not left
+            // pinned.
+            model.MarkAsNoLongerNeeded();
         }
     }
 }

@@ -58,7 +58,8 @@ namespace VicePoint.Tests
                 int car = g.Spawn("vehicle blista 0 -5 72");
                 Assert.False(Shows(g.Run("weapon Pistol", "drive " + car, "wait 500", "screen"), "cross_line"));
                 Assert.True(Shows(g.Run("hold RButton", "wait 33", "screen"), "cross_line"));
-                Assert.False(Shows(g.Run("weapon PumpShotgun", "wait 33", "screen"), "cross_par"));
+                s = g.Run("weapon PumpShotgun", "wait 33", "screen");
+                Assert.False(Shows(s, "cross_par") || Shows(s, "hide hud 14"));        // the stock reticle stays
             }
         }
 

@@ -117,7 +117,7 @@ namespace VicePoint.Tests
                 Assert.Contains("[~g~E~w~] Interact with Dog", Text(g.Run(AtDog, "wait 100", "screen")));
                 var open = Open(g);
                 Assert.Contains("[menu] Guard Dog | CANINE INTERACTIONS", open);
-                Assert.Contains("Good Boy!~s~ (+1 The Families Respect) [1/6]", open);  // the dog is a gang member too
+                Assert.DoesNotContain("Respect", open);                                  // opening the menu is no greeting
                 Assert.Contains("You petted the guard dog! ~y~(+1 Gang Respect)~s~", Pick(g, 0));
                 Assert.Contains("Pet Dog (+1 Rep) ~r~(Cooldown)~s~", Open(g));
                 Assert.Contains("Wait a bit before interacting again.", Pick(g, 1));
@@ -127,7 +127,7 @@ namespace VicePoint.Tests
                 Assert.Contains("You fed the guard dog! ~y~(+2 Gang Respect)~s~", Pick(g, 1));
                 Assert.Equal(495, g.Get("cash"));
                 g.Spawn("ped g_m_y_famdnf_01 89.3 -1958.4 20.8");
-                Assert.Contains("Respect Earned!~s~ (+1 The Families Respect) [2/6]", Text(g.Run("key E")));
+                Assert.Contains("Respect Earned!~s~ (+1 The Families Respect) [1/6]", Text(g.Run("key E")));
             }
         }
 
@@ -182,6 +182,9 @@ namespace VicePoint.Tests
                 Open(g);
                 Assert.Contains("~r~Ambush!~s~", Pick(g, 7));
                 g.Run("die", "wait 6000");
+                var rivals = g.Run("near").Where(l => l.Contains("RIVAL_HIJACKERS")).ToList();
+                Assert.Equal(4, rivals.Count);
+                Assert.All(rivals, r => Assert.DoesNotMatch("alive.* mission$", r));   // released to the game
                 Assert.Equal(0, g.Get("loot"));
                 Assert.Contains("~r~Area on lockdown.~s~", Text(g.Screen()));
                 Assert.DoesNotContain("[menu] Fence Menu", Open(g));

@@ -50,6 +50,7 @@ namespace VicePoint.Tests
         {
             using (var g = Start("[General]\nAtmKey = N\n"))
             {
+                Assert.DoesNotContain(g.Run("key N", "wait 100"), l => l.StartsWith("[menu]"));   // no ATM near
                 g.Run("spawn prop prop_fleeca_atm 1 0 72", "wait 100");
                 Assert.Contains(g.Screen(), l => l.EndsWith("[~g~E~w~ / ~g~N~w~] Access ATM"));
                 Assert.DoesNotContain(g.Run("key B", "wait 100"), l => l.StartsWith("[menu]"));
@@ -118,13 +119,36 @@ namespace VicePoint.Tests
                 Assert.Contains("[notify] ~r~No Clerk:~s~ There is no one here to rob.", g.Run("key Return"));
                 g.Spawn(Clerk);
                 g.Run("wait 1600", "key F", "wait 100", "key Down", "key Return", "hold RButton");
-                for (int i = 0; i < 100 && g.Get("loot") == 0; i++) g.Run("wait 300");
+                for (int i = 0; i < 1000 && g.Get("loot") == 0; i++) g.Run("wait 300");   // a clerk who fights back first sets the 90 s cooldown
                 int loot = g.Get("loot");
                 Assert.True(loot > 0);
                 Assert.Contains("[notify] ~y~Fled:~s~ You walked away early, but kept what you grabbed.", g.Run("release RButton", "player 40 -1347.3 29.5", "wait 100"));
                 Assert.Equal(loot, g.Get("loot"));
                 g.Run(Store, "wait 100", "key F", "wait 100", "key Down");
                 Assert.Contains("[notify] ~r~Register Empty:~s~ This store was hit recently.", g.Run("key Return"));
+            }
+        }
+
+        [Fact]
+        public void AClerkWhoFightsBackKeepsHisGunWhileTheRegisterCoolsDown()
+        {
+            using (var g = Start())
+            {
+                g.Run(Store, "weapon Pistol");
+                int clerk = g.Spawn(Clerk);
+                g.Run("wait 1600");
+                // The clerk's answer is random: one that puts his hands up is left before any cash
+                // is taken (no cooldown), until one fights back.
+                string fight = "";
+                for (int i = 0; i < 60 && !fight.Contains("fought back"); i++)
+                {
+                    if (!GameSession.Text(g.Run("hold RButton", "wait 100")).Contains("Robbery Active")) fight = GameSession.Text(g.Run("wait 1600"));
+                    else g.Run("release RButton", "player 40 -1347.3 29.5", "wait 100", Store, "wait 100");
+                }
+                Assert.Contains("[notify] ~r~Robbery Failed:~s~ The clerk fought back!", fight);
+                Assert.DoesNotContain("demand cash", GameSession.Text(g.Run("wait 1000")));
+                Assert.Contains("~r~Register Empty~s~", GameSession.Text(g.Screen()));
+                Assert.Contains("weapon=Pistol task=CombatPed #", g.Run("near 5").Single(l => l.StartsWith($"#{clerk} ")));
             }
         }
 
@@ -166,13 +190,14 @@ namespace VicePoint.Tests
         [Fact]
         public void TrunkStashTakesTheLootAndGivesItBack()
         {
-            using (var g = Start())
+            using (var g = Start("[Keybinds]\nTrunkStashKey = K\n"))
             {
                 g.Run("cheat vm");
                 g.Spawn("vehicle sultan 0 3 72");
-                Assert.Contains("[notify] Stashed ~r~$10,000~s~ in the trunk.", g.Run("key L"));
+                Assert.DoesNotContain(g.Run("key L"), l => l.Contains("Stashed"));
+                Assert.Contains("[notify] Stashed ~r~$10,000~s~ in the trunk.", g.Run("key K"));
                 Assert.Equal(new[] { 0, 10000 }, new[] { g.Get("loot"), g.Get("stash") });
-                Assert.Contains("[notify] Retrieved ~r~$10,000~s~ from the trunk.", g.Run("wait 2000", "key L"));
+                Assert.Contains("[notify] Retrieved ~r~$10,000~s~ from the trunk.", g.Run("wait 2000", "key K"));
                 Assert.Equal(new[] { 10000, 0 }, new[] { g.Get("loot"), g.Get("stash") });
             }
         }
