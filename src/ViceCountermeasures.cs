@@ -103,6 +103,7 @@ public class ViceCountermeasures : Script
     private bool _isChannelingWipe;
     private float _wipeChannelTimer;
     private Vector3 _wipeSceneCenter = Vector3.Zero;
+    private Prop _jammerProp;
     public static Vector3 DecoyLeadPosition { get; private set; } = Vector3.Zero;
     public static Vector3 SpoofedGpsPosition { get; private set; } = Vector3.Zero;
     private static Blip _decoyBlip = null;
@@ -311,6 +312,8 @@ public class ViceCountermeasures : Script
 
         if (id == "wipekit")
         {
+            // The kit never sets IsActive, so a channel already running is refused here.
+            if (_isChannelingWipe) { Notification.Show($"~y~{dev.Name}~s~ is currently operating."); return; }
             var cas = ViceWanted2.Instance?.GetActiveCase();
             if (cas == null || cas.CrimeLocation == Vector3.Zero)
             {
@@ -513,8 +516,8 @@ public class ViceCountermeasures : Script
     private void DeployPhysicalJammerUnit(Ped player)
     {
         Vector3 spawn = player.Position + (player.ForwardVector * 0.8f);
-        // The prop is not tracked afterwards and is never removed by this script.
-        Prop jammerProp = World.CreateProp(new Model("prop_cs_walkie_talkie"), spawn, false, false);
+        // The prop is kept until the jammer shuts down, then released.
+        Prop jammerProp = _jammerProp = World.CreateProp(new Model("prop_cs_walkie_talkie"), spawn, false, false);
         if (jammerProp != null && jammerProp.Exists())
         {
             Function.Call(Hash.PLACE_OBJECT_ON_GROUND_PROPERLY, jammerProp.Handle);
@@ -727,6 +730,8 @@ public class ViceCountermeasures : Script
         if (id == "jammer")
         {
             Log("JAMMER_RESTRICTIONS_REMOVED", "Police radio lines re-established. Radar mapping restored.");
+            if (_jammerProp != null && _jammerProp.Exists()) _jammerProp.MarkAsNoLongerNeeded();
+            _jammerProp = null;
         }
 
         // An empty message shuts the device down silently.

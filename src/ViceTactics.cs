@@ -115,6 +115,7 @@ public class ViceTactics : Script
     public ViceTactics()
     {
         Instance = this;
+        LoadKeybinds();
         _pool = new ObjectPool();
         _dispatcherMenu = new NativeMenu("Burner Phone", "ENCRYPTED DISPATCH FREQUENCY");
         _pool.Add(_dispatcherMenu);
@@ -139,6 +140,7 @@ public class ViceTactics : Script
         // The decoy blip is a world object, so it is removed on unload as well. Otherwise the
         // marker would stay on the map after the script is gone.
         if (_decoyBlip != null && _decoyBlip.Exists()) _decoyBlip.Delete();
+        if (_decoyEndTime > 0) Function.Call(Hash.SET_POLICE_IGNORE_PLAYER, Game.Player.Handle, false);
         ViceLogger.Flush();
     }
 
@@ -784,10 +786,19 @@ public class ViceTactics : Script
                 }
                 else
                 {
-                    // If the decoy dies or despawns early, the spoof ends at once. Its entities
-                    // are not released here because they no longer exist in a usable form.
+                    // If the decoy dies or despawns early, the spoof ends at once. What is left of
+                    // the decoy and its car is released, and the officers and the player are let
+                    // go as on expiry.
                     _decoyEndTime = 0;
                     _decoyPedHandle = 0;
+                    if (decoy != null && decoy.Exists())
+                    {
+                        if (decoy.IsInVehicle()) decoy.CurrentVehicle.MarkAsNoLongerNeeded();
+                        decoy.MarkAsNoLongerNeeded();
+                    }
+                    foreach (Ped cop in World.GetNearbyPeds(Game.Player.Character.Position, 250f))
+                        if (cop != null && cop.Exists() && ViceWantedCore.IsLawEnforcement(cop)) Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, cop.Handle, false);
+                    Function.Call(Hash.SET_POLICE_IGNORE_PLAYER, Game.Player.Handle, false);
                     _decoyTaskedCops.Clear();
                     if (_decoyBlip != null)
                     {
@@ -831,6 +842,7 @@ public class ViceTactics : Script
                     }
                 }
                 _decoyTaskedCops.Clear();
+                Function.Call(Hash.SET_POLICE_IGNORE_PLAYER, Game.Player.Handle, false);
 
                 if (_decoyBlip != null)
                 {

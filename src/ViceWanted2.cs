@@ -371,6 +371,8 @@ public class ViceWanted2 : Script
     {
         // Release the HUD texture dictionary
         Function.Call(Hash.SET_STREAMED_TEXTURE_DICT_AS_NO_LONGER_NEEDED, TXD);
+        // Police radar blips hidden by the radar interference come back.
+        Function.Call(Hash.SET_POLICE_RADAR_BLIPS, true);
 
         // Delete all pre-existing CCTV World Blips
         try
@@ -418,7 +420,6 @@ public class ViceWanted2 : Script
                 {
                     if (_core.WantedLevel > 0 || _core.InternalState != InternalState.Clear)
                     {
-                        _sessionProcessedCorpseHandles.Clear();
                         _core.ForceClear("Master wanted system disabled");
                         _losLostTimer = 0f;
                         _sustainedLosTimer = 0f;
@@ -455,7 +456,7 @@ public class ViceWanted2 : Script
                 // the later ticks of the death or arrest pass without work.
                 if (_core.WantedLevel > 0 || _core.InternalState != InternalState.Clear)
                 {
-                    _sessionProcessedCorpseHandles.Clear();
+                    // Bodies already counted stay counted, so nearby ones are not new homicides.
                     _core.ForceClear(playerBusted ? "Player busted" : "Player wasted");
                     _losLostTimer = 0f;
                     _sustainedLosTimer = 0f;

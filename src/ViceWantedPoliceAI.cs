@@ -261,7 +261,8 @@ public class ViceWantedPoliceAI
             return;
         }
 
-        float dt = Game.LastFrameTime;
+        // The scan runs once every 300 ms, so each scan adds that much stationary time.
+        float dt = 0.3f;
         float playerSpeed = player.IsInVehicle() ? player.CurrentVehicle.Speed : player.Velocity.Length();
         // Stationary time builds only while the player sits in a slow vehicle. Getting out or
         // speeding up resets it, and DispatchRoleBehavior treats more than 3 s as stopped.

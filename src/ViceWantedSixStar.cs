@@ -420,10 +420,11 @@ public class ViceWantedSixStar
             _pendingPursuitModels = null;
             try
             {
-                // It spawns 90–160 m ahead, inside the 280 m despawn distance.
+                // It spawns 90–160 m ahead; a road node beyond the 280 m despawn distance is not
+                // used, as the flush would drop the car on the next tick.
                 GTA.Math.Vector3 spawnPos = FindRoadPositionAhead(player,
                     PURSUIT_SPAWN_MIN_DIST, PURSUIT_SPAWN_MAX_DIST, out float heading);
-                if (spawnPos != GTA.Math.Vector3.Zero)
+                if (spawnPos != GTA.Math.Vector3.Zero && spawnPos.DistanceTo(player.Position) <= PURSUIT_DESPAWN_DIST)
                 {
                     Function.Call(Hash.CLEAR_AREA_OF_VEHICLES, spawnPos.X, spawnPos.Y, spawnPos.Z, 8.0f, false, false, false, false, false);
                     GTA.Vehicle v = World.CreateVehicle(ps[0], spawnPos, heading);
@@ -524,7 +525,7 @@ public class ViceWantedSixStar
         _nextFederalDispatchTime = Game.GameTime + 4000;
 
         int maxUnits = tier == 6 ? 3 : 2;
-        if (_activeFederalUnits.Count >= maxUnits)
+        if (_activeFederalUnits.Count > 0)
         {
             // Update existing roving federal units to keep them hunting dynamically
             for (int i = 0; i < _activeFederalUnits.Count; i++)
@@ -555,7 +556,8 @@ public class ViceWantedSixStar
                     }
                 }
             }
-            return;
+            // Below the cap, a further unit is staged after the re-tasking.
+            if (_activeFederalUnits.Count >= maxUnits) return;
         }
 
         // Agency and models are re-rolled each call, but only the choice captured when the load
@@ -596,7 +598,7 @@ public class ViceWantedSixStar
             if (dispatchPos == GTA.Math.Vector3.Zero) return;
 
             Function.Call(Hash.CLEAR_AREA_OF_VEHICLES, dispatchPos.X, dispatchPos.Y, dispatchPos.Z, 8.0f, false, false, false, false, false);
-            GTA.Vehicle veh = World.CreateVehicle(fs[0], dispatchPos, 0f);
+            GTA.Vehicle veh = World.CreateVehicle(fs[0], dispatchPos, dispHeading);
             if (veh == null || !veh.Exists()) return;
 
             GTA.Ped driver = World.CreatePed(fs[1], dispatchPos);
@@ -611,6 +613,7 @@ public class ViceWantedSixStar
                 Function.Call(Hash.SET_PED_ACCURACY, driver.Handle, 80);
                 Function.Call(Hash.SET_VEHICLE_ON_GROUND_PROPERLY, veh.Handle);
                 Function.Call(Hash.SET_VEHICLE_SIREN, veh.Handle, true);
+                Function.Call(Hash.TASK_VEHICLE_CHASE, driver.Handle, player.Handle);
 
                 _activeFederalUnits.Add(new FederalPatrolUnit
                 {
@@ -1106,7 +1109,7 @@ public class ViceWantedSixStar
                         if (nextRoad) spawnPos = posArg.GetResult<GTA.Math.Vector3>();
 
                         Function.Call(Hash.CLEAR_AREA_OF_VEHICLES, spawnPos.X, spawnPos.Y, spawnPos.Z, 8.0f, false, false, false, false, false);
-                        GTA.Vehicle v = World.CreateVehicle(rs[0], spawnPos, 0f);
+                        GTA.Vehicle v = World.CreateVehicle(rs[0], spawnPos, nextRoad ? headArg.GetResult<float>() : 0f);
                         if (v != null && v.Exists())
                         {
                             GTA.Ped d = World.CreatePed(rs[1], spawnPos);
@@ -1117,6 +1120,7 @@ public class ViceWantedSixStar
                                 Function.Call(Hash.SET_VEHICLE_SIREN, v.Handle, true);
                                 Function.Call(Hash.SET_DRIVER_ABILITY, d.Handle, 1.0f);
                                 Function.Call(Hash.SET_DRIVER_AGGRESSIVENESS, d.Handle, 1.0f);
+                                Function.Call(Hash.TASK_VEHICLE_CHASE, d.Handle, player.Handle);
                                 _activeRammerVeh    = v;
                                 _activeRammerDriver = d;
                                 ViceWantedDiagnostics.Log($"[RAMMER] riot2 assigned to player vehicle");
@@ -1138,7 +1142,8 @@ public class ViceWantedSixStar
         }
 
         float dist = _activeRammerVeh.Position.DistanceTo(player.Position);
-        // Rams are tried only between 10 and 65 m; beyond 65 m the rammer keeps its last task.
+        // Rams are tried only between 10 and 65 m; beyond 65 m the rammer keeps its last task,
+        // the chase it was given at spawn or its last ram.
         if (dist > 10f && dist < 65f)
         {
             if (Game.GameTime >= _nextRamAttemptTime)
@@ -1491,8 +1496,10 @@ public class ViceWantedSixStar
         {
             UnregisterHelicopter(_managedHelicopter.Handle);
             _managedHelicopter.MarkAsNoLongerNeeded();
-            _managedHelicopter = null;
         }
+        // Cleared even when the game already removed it, or every tick below 3 stars would
+        // release again.
+        _managedHelicopter = null;
 
         // This also sends away and releases any nearby law-enforcement helicopter, managed or not,
         // within 800 m of the player.
@@ -1639,6 +1646,10 @@ public class ViceWantedSixStar
         _pendingCordon = null;
         _pendingFederalModels?.Release();
         _pendingFederalModels = null;
+        _pendingHeliModels?.Release();
+        _pendingHeliModels = null;
+        _pendingArmedHeliModels?.Release();
+        _pendingArmedHeliModels = null;
 
         ViceWantedDiagnostics.Log($"[TACTICAL RESET] Tactical response assets stood down ({reason}).");
     }

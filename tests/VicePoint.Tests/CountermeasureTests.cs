@@ -181,6 +181,8 @@ namespace VicePoint.Tests
                 Assert.Equal(860, g.Get("vp"));
                 Assert.Contains("Sanitization Aborted", Text(g.Run("player 0 10 72", "wait 100")));
                 g.Run(Use(5));
+                Assert.Contains("Evidence Wipe Kit~s~ is currently operating.", Text(g.Run(Use(5))));   // not paid again
+                Assert.Equal(720, g.Get("vp"));
                 Assert.Contains("Police dropped the case!", Text(g.Run("wait 6000")));
                 Assert.Equal(0, g.Get("wanted"));
                 Assert.Contains("Evidence Wipe Kit cooling down.", Text(g.Run(Use(5))));

@@ -197,7 +197,25 @@ namespace VicePoint.Tests
                 Assert.Contains(g.Run("wait 4600"), l => l.StartsWith("[blip] Decoy Target"));
                 Assert.True(g.Get("bank") < bank);
                 Assert.Contains(g.Run("wait 1100", "near 30"), l => l.Contains("s_m_y_cop_01") && l.Contains("task=CombatPed #" + driver));
+                Assert.Contains("policeignore on", g.State());
                 Assert.Contains(g.Run("wait 10000"), l => l.Contains("Spoof Expired"));
+                Assert.Contains("policeignore off", g.State());
+            }
+        }
+
+        [Fact]
+        public void SpoofEndsWhenTheDecoyDiesAndLetsItsCarAndThePlayerGo()
+        {
+            using (var g = Equipped())
+            {
+                int car = g.Spawn("vehicle blista 230 -1900 21"), driver = g.Spawn("ped a_m_y_business_01 230 -1900 21");
+                g.Run($"seat {driver} {car}", "key U");
+                Pick(g, "Spoof APB Target");
+                Assert.Contains(g.Run("wait 4600"), l => l.StartsWith("[blip] Decoy Target"));
+                Assert.EndsWith(" mission", g.Run("near 40").Single(l => l.StartsWith($"#{car} ")));
+                Assert.Contains(g.Run($"kill {driver}", "wait 100"), l => l.Contains("Spoof Ended"));
+                Assert.DoesNotContain(g.Run("near 40"), l => (l.StartsWith($"#{car} ") || l.StartsWith($"#{driver} ")) && l.EndsWith(" mission"));
+                Assert.Contains("policeignore off", g.State());
             }
         }
     }

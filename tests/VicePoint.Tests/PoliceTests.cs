@@ -141,6 +141,21 @@ namespace VicePoint.Tests
         }
 
         [Fact]
+        public void OfficersWithin35mLeaveTheirCarOnceThePlayerHasSatStillInHisForThreeSeconds()
+        {
+            using (var g = new GameSession())
+            {
+                Street(g, out _);
+                Report(g, null);
+                g.Run("shoot 1", "wait 200", "shoot 1", "wait 1000");                       // seen shooting: threat
+                g.Run($"drive {g.Spawn("vehicle sultan 0 0 0")} 0");
+                int car = g.Spawn("vehicle police 0 20 0"), cop = g.Spawn("cop s_m_y_cop_01 0 20 0");
+                Assert.DoesNotContain("task=LeaveVehicle", Of(g.Run($"seat {cop} {car}", "wait 2000", "near 40"), cop));
+                Assert.Contains($"task=LeaveVehicle #{car}", Of(g.Run("wait 2000", "near 40"), cop));
+            }
+        }
+
+        [Fact]
         public void BackstopCarNeedsTwoMatchesSpawnsWithinReachAndIsReleasedBeyond280m()
         {
             using (var g = new GameSession())
@@ -176,13 +191,15 @@ namespace VicePoint.Tests
                 int car = g.Spawn("vehicle sultan 0 0 0");
                 g.Run($"drive {car}", "wait 1000", "leave");
                 Assert.Contains("[RAMMER] riot2 assigned to player vehicle", Log(g, "[RAMMER]"));
-                Assert.Contains(g.Run("near 600"), l => Regex.IsMatch(l, "vehicle riot2 .* mission$"));
+                near = g.Run("near 600");
+                int rammer = int.Parse(Regex.Match(near.Single(l => Regex.IsMatch(l, "vehicle riot2 .* mission$")), @"^#(\d+)").Groups[1].Value);
+                Assert.Contains("task=VehicleChase", Of(near, rammer + 1));             // 280 m out: it closes in
 
                 RaiseTo(g, 5);
                 log = Until(g, "[FEDERAL DISPATCH]");
                 Assert.Contains("[TIER RESPONSE] 5★ -> LSPD/NOOSE/FIB", log);
                 int fed = Handle(log, @"\[FEDERAL DISPATCH\] FederalFIB active unit deployed \(fbi2?\)");
-                Assert.Matches("ped s_m_m_fiboffice_01 .* weapon=SpecialCarbine .* mission$", Of(g.Run("near 600"), fed + 1));
+                Assert.Matches("ped s_m_m_fiboffice_01 .* weapon=SpecialCarbine task=VehicleChase .* mission$", Of(g.Run("near 600"), fed + 1));
 
                 g.Run("player 0 0 0 180");                              // facing south: a federal cordon ahead
                 log = Until(g, "[ROADBLOCK] Tier=5");
