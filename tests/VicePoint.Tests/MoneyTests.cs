@@ -91,10 +91,11 @@ namespace VicePoint.Tests
                 g.Spawn(Clerk);
                 g.Run("wait 100", "key F", "wait 100", "key Down", "key Return", "hold RButton");
                 // The clerk's answer is random (complies, trips the alarm, fights back); aiming on
-                // starts the next robbery once the 90 s cooldown is over, until one trips the alarm.
+                // starts the next robbery once the 90 s cooldown is over (a fight starts it too),
+                // until one trips the alarm.
                 var seen = new List<string>();
                 int wantedAtAlarm = -1;
-                for (int i = 0; i < 600 && (wantedAtAlarm < 0 || !seen.Any(l => l.Contains("Register Emptied"))); i++)
+                for (int i = 0; i < 1500 && (wantedAtAlarm < 0 || !seen.Any(l => l.Contains("Register Emptied"))); i++)
                 {
                     var step = g.Run("wait 500", "screen");
                     seen.AddRange(step);
@@ -119,7 +120,7 @@ namespace VicePoint.Tests
                 Assert.Contains("[notify] ~r~No Clerk:~s~ There is no one here to rob.", g.Run("key Return"));
                 g.Spawn(Clerk);
                 g.Run("wait 1600", "key F", "wait 100", "key Down", "key Return", "hold RButton");
-                for (int i = 0; i < 1000 && g.Get("loot") == 0; i++) g.Run("wait 300");   // a clerk who fights back first sets the 90 s cooldown
+                for (int i = 0; i < 1500 && g.Get("loot") == 0; i++) g.Run("wait 300");   // a clerk who fights back first sets the 90 s cooldown
                 int loot = g.Get("loot");
                 Assert.True(loot > 0);
                 Assert.Contains("[notify] ~y~Fled:~s~ You walked away early, but kept what you grabbed.", g.Run("release RButton", "player 40 -1347.3 29.5", "wait 100"));
