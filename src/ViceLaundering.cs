@@ -194,7 +194,6 @@ public class ViceLaundering : Script
     private bool _ambushIsBankTransfer = false;
     private int _ambushGangIndex = -1;
     private List<Ped> _ambushers = new List<Ped>();
-    private List<Blip> _ambushBlips = new List<Blip>();
 
     public ViceLaundering()
     {
@@ -1309,7 +1308,6 @@ public class ViceLaundering : Script
                     b.Color = BlipColor.Red;
                     b.Scale = 0.7f;
                     b.Name = "Rival Hijacker";
-                    _ambushBlips.Add(b);
                 }
                 _ambushers.Add(rival);
             }
@@ -1329,9 +1327,7 @@ public class ViceLaundering : Script
         _ambushLootAmount = 0;
         _ambushIsBankTransfer = false;
         // The rivals lose their blips and are released, so the game can clean them up.
-        foreach (Blip b in _ambushBlips) if (b.Exists()) b.Delete();
-        _ambushBlips.Clear();
-        foreach (Ped rival in _ambushers) if (rival != null && rival.Exists()) rival.MarkAsNoLongerNeeded();
+        foreach (Ped rival in _ambushers) if (rival != null && rival.Exists()) { rival.AttachedBlip?.Delete(); rival.MarkAsNoLongerNeeded(); }
         _ambushers.Clear();
 
         // Restore player's original group hash

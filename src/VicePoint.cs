@@ -153,13 +153,6 @@ public class VicePoint : Script
             currentWeapon.Group == WeaponGroup.AssaultRifle;
 
         bool inVehicle = player.IsInVehicle();
-        if (isSupportedWeapon && (!inVehicle || (EnableVehicleCross && (currentWeapon.Group == WeaponGroup.Pistol || currentWeapon.Group == WeaponGroup.SMG))))
-        {
-            // The stock reticle is hidden only where a custom crosshair is drawn: for these groups
-            // on foot, and for pistols and SMGs in a vehicle. Other weapons keep the game's own.
-            Function.Call(Hash.HIDE_HUD_COMPONENT_THIS_FRAME, 14);
-        }
-
         bool isDriveBy = false;
         if (inVehicle)
         {
@@ -169,6 +162,13 @@ public class VicePoint : Script
             isDriveBy = Game.IsControlPressed(Control.Aim) || Function.Call<bool>(Hash.IS_PLAYER_FREE_AIMING, Game.Player) || player.IsShooting;
             if (!isDriveBy) return;
             if (currentWeapon.Group != WeaponGroup.Pistol && currentWeapon.Group != WeaponGroup.SMG) return;
+        }
+
+        if (isSupportedWeapon)
+        {
+            // The stock reticle is hidden only for groups that get a custom crosshair, here past the
+            // vehicle rules above, so a vehicle weapon with no custom crosshair keeps the game's own.
+            Function.Call(Hash.HIDE_HUD_COMPONENT_THIS_FRAME, 14);
         }
 
         UpdateRecoil(player, lastFrame);

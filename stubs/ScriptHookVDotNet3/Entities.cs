@@ -80,6 +80,8 @@ namespace GTA
 
         public void Delete() => Sim.Delete(Handle);
 
+        public Blip AttachedBlip => Sim.Blips.Values.Where(b => b.EntityHandle == Handle && b.Exists).Select(b => new Blip(b.Handle)).FirstOrDefault();
+
         public Blip AddBlip()
         {
             var e = E;
