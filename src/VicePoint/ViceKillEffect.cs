@@ -14,7 +14,7 @@ namespace VicePointEffects
         /// Expiry time in game milliseconds. Zero counts as expired because the game clock only
         /// grows past it.
         /// </summary>
-        private static int _killTimer = 0;
+        private static int _effectEndTime = 0;
         public static bool IsEnabled = true; // Global toggle
         public static int EffectDurationMs = 600;
         public static float FadeDistance = 0.15f;
@@ -32,7 +32,7 @@ namespace VicePointEffects
         {
             if (!IsEnabled) return;
             // A new kill restarts the full duration from now, so effects do not stack.
-            _killTimer = Game.GameTime + EffectDurationMs;
+            _effectEndTime = Game.GameTime + EffectDurationMs;
         }
 
         private void OnTick(object sender, EventArgs e)
@@ -42,7 +42,7 @@ namespace VicePointEffects
                 DetectPlayerKills();
             }
 
-            bool isEffectActive = Game.GameTime <= _killTimer;
+            bool isEffectActive = Game.GameTime <= _effectEndTime;
             // Debug mode draws the vignette even when the add-on is disabled.
             if ((isEffectActive && IsEnabled) || IsDebugMode)
             {
@@ -51,7 +51,7 @@ namespace VicePointEffects
                 {
                     // This runs from 1 down to 0 as the timer runs out. For example, with 300 ms
                     // left of 600 it is 0.5, which gives a peak alpha of 32.
-                    timeProgress = (float)(_killTimer - Game.GameTime) / EffectDurationMs;
+                    timeProgress = (float)(_effectEndTime - Game.GameTime) / EffectDurationMs;
 
                     // Stop the game's own screen effects while the vignette is shown
                     Function.Call(GTA.Native.Hash.ANIMPOSTFX_STOP, "KillStreak");
