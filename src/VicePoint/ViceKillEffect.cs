@@ -113,11 +113,9 @@ namespace VicePointEffects
             if (localMaxAlpha <= 0) return;
 
             int steps = 45;
-            float distX = FadeDistance;
-            float distY = FadeDistance;
 
-            float stepUnitY = distX / steps;
-            float stepUnitX = distY / steps;
+            float stepUnitY = FadeDistance / steps;
+            float stepUnitX = FadeDistance / steps;
 
             for (int i = 0; i < steps; i++)
             {
