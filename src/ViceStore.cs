@@ -24,7 +24,7 @@ public class ViceStore : Script
     
     // Robbery Tracking
     private bool _isRobbing = false;
-    private int _robberyCooldown = 0; // In-game GameTime
+    private int _robberyCooldownEndTime = 0; // In-game GameTime
     private int _activeRobberyPool = 0;
     private int _activeRobberyStolen = 0;
     private int _robberyTickTimer = 0;
@@ -94,7 +94,7 @@ public class ViceStore : Script
         {
             // This is the same shared cooldown EndRobbery sets, so choosing to rob from the menu
             // is blocked exactly as aiming would be.
-            if (Game.GameTime < _robberyCooldown)
+            if (Game.GameTime < _robberyCooldownEndTime)
             {
                 Notification.Show("~r~Register Empty:~s~ This store was hit recently.");
                 return;
@@ -283,7 +283,7 @@ public class ViceStore : Script
             ViceData.TotalStoresRobbed++;
             // The cooldown is a single shared timestamp, so it blocks robbing every store, not
             // just the one hit.
-            _robberyCooldown = Game.GameTime + 90000; // 90 seconds
+            _robberyCooldownEndTime = Game.GameTime + 90000; // 90 seconds
             VicePointsManager.AwardVP("StoreRobberySuccess", 120, 0, VPSource.Robbery, 1f);
         }
         ViceData.Save();
@@ -355,7 +355,7 @@ public class ViceStore : Script
 
                             // While the cooldown is running, aiming at the clerk only shows this
                             // label. No robbery starts and no menu opens.
-                            if (Game.GameTime < _robberyCooldown)
+                            if (Game.GameTime < _robberyCooldownEndTime)
                             {
                                 DrawText3D(activeLoc + new Vector3(0, 0, 1.15f), "~r~Register Empty~s~");
                             }
@@ -441,7 +441,7 @@ public class ViceStore : Script
                     // it starts here, or the next tick of aiming would start a new robbery and
                     // disarm the clerk.
                     _activeRobberyPool = 0; // Cancel the robbery
-                    _robberyCooldown = Game.GameTime + 90000;
+                    _robberyCooldownEndTime = Game.GameTime + 90000;
                     EndRobbery("~r~Robbery Failed:~s~ The clerk fought back!");
                 }
                 // A hostile clerk never hands over cash, so the payout and hands-up steps below
