@@ -27,11 +27,11 @@ public class ViceEconomyHUD : Script
             // LastFrameTime is in seconds, so the window lasts five seconds regardless of frame
             // rate.
             _displayTimer -= Game.LastFrameTime;
-            DrawEconomyHUD();
+            HideNativeCashCounters();
         }
     }
 
-    private void DrawEconomyHUD()
+    private void HideNativeCashCounters()
     {
         // Suppress the native cash counters while the view is active
         Function.Call(Hash.HIDE_HUD_COMPONENT_THIS_FRAME, (int)HudComponent.Cash);
