@@ -428,7 +428,7 @@ public class ViceTelemetry : Script
             if (val > max) max = val;
         }
 
-        float avgFrame = sum / (float)SAMPLE_COUNT;
+        float avgFrame = sum / SAMPLE_COUNT;
         // With a 16.67 ms average frame, this gives 1000 / 16.67 ≈ 60 FPS. The "1% low" value is
         // the FPS of the single worst frame in the window.
         _smoothFps = avgFrame > 0f ? (1000f / avgFrame) : 0f;
