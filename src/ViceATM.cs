@@ -171,8 +171,8 @@ public class ViceATM : Script
         // These caps are repeated as local values in ExecuteDeposit and ExecuteWithdrawal and in
         // the notification text. Changing one requires changing all of them, or the limits shown
         // here will differ from the ones enforced.
-        int CASH_MAX = 50000;
-        int BANK_MAX = 2500000;
+        int CASH_MAX = ViceData.MAX_CLEAN_CASH;
+        int BANK_MAX = ViceData.MAX_BANK_BALANCE;
 
         // Clamped at zero so that a cash balance already above the cap gives a withdraw-max of 0,
         // which ExecuteWithdrawal ignores, rather than a negative amount.
@@ -253,7 +253,7 @@ public class ViceATM : Script
             return;
         }
 
-        int BANK_MAX = 2500000;
+        int BANK_MAX = ViceData.MAX_BANK_BALANCE;
         int bankRoom = Math.Max(0, BANK_MAX - ViceData.BankBalance);
         if (bankRoom <= 0)
         {
@@ -287,7 +287,7 @@ public class ViceATM : Script
             return;
         }
 
-        int CASH_MAX = 50000;
+        int CASH_MAX = ViceData.MAX_CLEAN_CASH;
         int cashRoom = Math.Max(0, CASH_MAX - ViceData.CleanCash);
         if (cashRoom <= 0)
         {
