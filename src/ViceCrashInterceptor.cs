@@ -23,7 +23,7 @@ public class ViceCrashInterceptor : Script
     /// Ring buffer of the last 40 breadcrumbs; its length must stay equal to BUFFER_SIZE or the
     /// modulo indexing below will skip or overrun slots.
     /// </summary>
-    private static readonly string[] _breadcrumbs = new string[40];
+    private static readonly string[] _breadcrumbs = new string[BUFFER_SIZE];
     /// <summary>
     /// Counts every breadcrumb ever written and is never reset; the slot is this count modulo
     /// BUFFER_SIZE.
