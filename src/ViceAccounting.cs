@@ -54,7 +54,7 @@ public class VicePointsManager : Script
 
         int currTime = Game.GameTime;
 
-        // 1. Same Entity Guard (Wasted ped/vehicle 120s double-count lock)
+        // Same Entity Guard (Wasted ped/vehicle 120s double-count lock)
         if (entityHandle != 0)
         {
             // A handle that was awarded less than 120 s ago is rejected before any kill counter or
@@ -80,7 +80,7 @@ public class VicePointsManager : Script
 
         float finalMultiplier = customMultiplier;
 
-        // 2. Kill Spam & Diminishing Returns Guard
+        // Kill Spam & Diminishing Returns Guard
         if (reason.StartsWith("CivilianKill"))
         {
             // The window slides: each accepted kill resets the 60 s timer, so kills spaced less

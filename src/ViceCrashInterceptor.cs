@@ -91,7 +91,7 @@ public class ViceCrashInterceptor : Script
         if (!Enabled) return;
         RecordBreadcrumb("Tick Start");
 
-        // 1. HUD Renderer Guard: Verify state of target TXD & Aspect Ratio
+        // HUD Renderer Guard: Verify state of target TXD & Aspect Ratio
         if (Game.GameTime >= _nextGfxScanTime)
         {
             // Graphics checks run at most every 120 ms of game time, not every frame.
@@ -99,7 +99,7 @@ public class ViceCrashInterceptor : Script
             VerifyGraphicsTelemetry();
         }
 
-        // 2. Pool Watermark Scanning (OBSERVED metrics only)
+        // Pool Watermark Scanning (OBSERVED metrics only)
         if (Game.GameTime >= _nextPoolScanTime)
         {
             // Pool enumeration allocates three full entity arrays, so it is throttled far harder
