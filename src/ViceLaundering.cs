@@ -979,7 +979,7 @@ public class ViceLaundering : Script
 
             if (status != 1 && _fences[i].FencePed != null && _fences[i].FencePed.Exists() && !_fences[i].FencePed.IsDead)
             {
-                Ped membStand = _fences[i].FencePed;
+                Ped fencePed = _fences[i].FencePed;
 
                 // GREETING STATE MACHINE
                 if (distToFence < 8.0f)
@@ -989,9 +989,9 @@ public class ViceLaundering : Script
                     if (!_fences[i].HasGreetedThisApproach)
                     {
                         _fences[i].HasGreetedThisApproach = true;
-                        membStand.Task.LookAt(player, 3000);
+                        fencePed.Task.LookAt(player, 3000);
                         Function.Call(Hash.REQUEST_ANIM_DICT, "gestures@m@standing@casual");
-                        membStand.Task.PlayAnimation("gestures@m@standing@casual", "gesture_hey_you", 8f, 2000, AnimationFlags.UpperBodyOnly | AnimationFlags.AllowRotation);
+                        fencePed.Task.PlayAnimation("gestures@m@standing@casual", "gesture_hey_you", 8f, 2000, AnimationFlags.UpperBodyOnly | AnimationFlags.AllowRotation);
                         string[] lines = _fences[i].GreetingLines;
                         _fences[i].ActiveSpeechLine = lines[_rng.Next(lines.Length)];
                         _fences[i].SpeechHoldUntilTime = Game.GameTime + 3200;
@@ -1008,12 +1008,12 @@ public class ViceLaundering : Script
                     _fences[i].NextIdleGestureTime = Game.GameTime + _rng.Next(8000, 15000);
                     Function.Call(Hash.REQUEST_ANIM_DICT, "gestures@m@standing@casual");
                     string gestAnim = _rng.Next(2) == 0 ? "gesture_what" : "gesture_hello";
-                    membStand.Task.PlayAnimation("gestures@m@standing@casual", gestAnim, 8f, 1500, AnimationFlags.UpperBodyOnly | AnimationFlags.AllowRotation);
+                    fencePed.Task.PlayAnimation("gestures@m@standing@casual", gestAnim, 8f, 1500, AnimationFlags.UpperBodyOnly | AnimationFlags.AllowRotation);
                 }
 
                 if (!string.IsNullOrEmpty(_fences[i].ActiveSpeechLine) && Game.GameTime < _fences[i].SpeechHoldUntilTime)
                 {
-                    DrawText3D(membStand.Position + new Vector3(0f, 0f, 1.05f), _fences[i].ActiveSpeechLine);
+                    DrawText3D(fencePed.Position + new Vector3(0f, 0f, 1.05f), _fences[i].ActiveSpeechLine);
                 }
                 else
                 {
