@@ -451,9 +451,9 @@ public class ViceLaundering : Script
 
         // Fence tax scales individually with Gang Respect: 20% base, down to 5% max at 30 Respect
         float feeRate = Math.Max(0.05f, 0.20f - (gangRespect * 0.005f));
-        // Despite the name, this is the net yield the player receives. At respect 10 the rate is
+        // This is the net yield the player receives. At respect 10 the rate is
         // 0.20 - 0.05 = 15%, so 10,000 dirty previews as 8,500.
-        int feePreview = _selectedLaunderAmount - (int)(_selectedLaunderAmount * feeRate);
+        int yieldPreview = _selectedLaunderAmount - (int)(_selectedLaunderAmount * feeRate);
 
         // Calculate available capacity remaining
         int cashRoom = Math.Max(0, 50000 - ViceData.CleanCash);
@@ -593,7 +593,7 @@ public class ViceLaundering : Script
 
         NativeItem cashItem = new NativeItem(
             "~g~Payout: CASH ON HAND~s~",
-            $"Immediate payout. Fills Cash first (max $50k), overflow routes to Bank (max $500k). Yield: ~g~${feePreview:N0}~s~."
+            $"Immediate payout. Fills Cash first (max $50k), overflow routes to Bank (max $500k). Yield: ~g~${yieldPreview:N0}~s~."
         );
         cashItem.Activated += (s, e) =>
         {
@@ -604,7 +604,7 @@ public class ViceLaundering : Script
 
         NativeItem bankItem = new NativeItem(
             "~b~Payout: BANK TRANSFER~s~",
-            $"Pending wire transfer via corporate shell (24h). Credits account upon arrival. Yield: ~b~${feePreview:N0}~s~."
+            $"Pending wire transfer via corporate shell (24h). Credits account upon arrival. Yield: ~b~${yieldPreview:N0}~s~."
         );
         bankItem.Activated += (s, e) =>
         {
