@@ -1136,10 +1136,10 @@ public class ViceLaundering : Script
                     _currentChopName = string.IsNullOrEmpty(spoken) ? rawModel : spoken;
                 }
 
-                int cooldownMinutes = GetCurrentInGameMinutes();
+                int nowMinutes = GetCurrentInGameMinutes();
                 // A sale needs the vehicle nearly stopped, the cooldown expired and the mechanic
                 // present and alive.
-                if (currentVeh.Speed < 2.0f && cooldownMinutes > _chopShopCooldownExpiryMinutes && _chopShopPed != null && !_chopShopPed.IsDead)
+                if (currentVeh.Speed < 2.0f && nowMinutes > _chopShopCooldownExpiryMinutes && _chopShopPed != null && !_chopShopPed.IsDead)
                 {
                     DrawText3D(_chopShopPed.Position + new Vector3(0f, 0f, 1.10f), $"~y~Mechanic:~s~ I'll take that {_currentChopName} for ${_currentChopPayout:N0}.");
                     DrawText3D(_chopShopPos + new Vector3(0f, 0f, 0.20f), $"[~g~E~w~] Sell {_currentChopName} ({_chopShopVehiclesSold}/2 Limit)");
@@ -1156,7 +1156,7 @@ public class ViceLaundering : Script
                         // minutes. The counter is not saved and restarts with the script.
                         if (_chopShopVehiclesSold >= 2)
                         {
-                            _chopShopCooldownExpiryMinutes = cooldownMinutes + 4 * 24 * 60; // 4 Days
+                            _chopShopCooldownExpiryMinutes = nowMinutes + 4 * 24 * 60; // 4 Days
                             _chopShopVehiclesSold = 0;
                             Notification.Show("~g~Vehicle Sold:~s~ Garage full. The mechanic needs 4 days to chop these.");
                         }
@@ -1176,9 +1176,9 @@ public class ViceLaundering : Script
                         _currentChopVehicle = null;
                     }
                 }
-                else if (cooldownMinutes <= _chopShopCooldownExpiryMinutes)
+                else if (nowMinutes <= _chopShopCooldownExpiryMinutes)
                 {
-                    int restMinutes = _chopShopCooldownExpiryMinutes - cooldownMinutes;
+                    int restMinutes = _chopShopCooldownExpiryMinutes - nowMinutes;
                     // Whole days left round down, minimum 1, so 5,000 minutes shows as 3 days.
                     int daysLeft = Math.Max(1, restMinutes / (24 * 60));
                     DrawText3D(_chopShopPos + new Vector3(0f, 0f, 1.0f), $"~r~Garage is full. Come back in ~y~{daysLeft} days~r~.~s~");
