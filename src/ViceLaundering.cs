@@ -1032,12 +1032,12 @@ public class ViceLaundering : Script
                 else if (status == 2)
                 {
                     // Pending check
-                    int pending = GetGangPickupTime(i);
+                    int pickupTime = GetGangPickupTime(i);
                     string wireSender = GetGangPendingSender(i);
 
                     if (string.IsNullOrEmpty(wireSender))
                     {
-                        if (currentMinutes >= pending)
+                        if (currentMinutes >= pickupTime)
                         {
                             DrawText3D(_fences[i].Position, "[~g~E~w~] Collect Laundered Cash");
                             if (Game.IsControlJustPressed(GTA.Control.Context))
@@ -1049,13 +1049,13 @@ public class ViceLaundering : Script
                         {
                             // Adding 59 before dividing rounds up, so 61 minutes left shows as 2h.
                             // Anything under an hour still shows 1h.
-                            int hoursLeft = Math.Max(1, (pending - currentMinutes + 59) / 60);
+                            int hoursLeft = Math.Max(1, (pickupTime - currentMinutes + 59) / 60);
                             DrawText3D(_fences[i].Position, $"Money is being cleaned. Ready in ~y~{hoursLeft}h~s~.");
                         }
                     }
                     else
                     {
-                        int hoursLeft = Math.Max(1, (pending - currentMinutes + 59) / 60);
+                        int hoursLeft = Math.Max(1, (pickupTime - currentMinutes + 59) / 60);
                         DrawText3D(_fences[i].Position, $"Wire from ~y~{wireSender}~s~ clearing in ~y~{hoursLeft}h~s~.");
                     }
                     continue;
