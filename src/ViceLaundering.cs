@@ -1132,8 +1132,8 @@ public class ViceLaundering : Script
                     _currentChopPayout = _rng.Next(2500, 8000);
                     // Falls back to the raw model name when no localized text exists.
                     string rawModel = Function.Call<string>(Hash.GET_DISPLAY_NAME_FROM_VEHICLE_MODEL, currentVeh.Model.Hash);
-                    string spoken = Game.GetLocalizedString(rawModel);
-                    _currentChopName = string.IsNullOrEmpty(spoken) ? rawModel : spoken;
+                    string localizedName = Game.GetLocalizedString(rawModel);
+                    _currentChopName = string.IsNullOrEmpty(localizedName) ? rawModel : localizedName;
                 }
 
                 int nowMinutes = GetCurrentInGameMinutes();
