@@ -555,7 +555,7 @@ public class ViceLaundering : Script
                 string riskLabel = ViceData.DispatcherRiskLevel > 50 ? "~r~HIGH RISK~s~" : "~g~SECURE~s~";
                 NativeItem dispItem = new NativeItem(
                     "Corrupt Dispatcher: ~g~ON PAYROLL~s~",
-                    $"Status: {riskLabel} (Risk: {Math.Round((double)ViceData.DispatcherRiskLevel)}%). Dial via Burner Phone [U] during active warrants."
+                    $"Status: {riskLabel} (Risk: {Math.Round(ViceData.DispatcherRiskLevel)}%). Dial via Burner Phone [U] during active warrants."
                 );
                 dispItem.Enabled = false;
                 _settlementMenu.Add(dispItem);
