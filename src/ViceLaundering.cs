@@ -456,8 +456,8 @@ public class ViceLaundering : Script
         int yieldPreview = _selectedLaunderAmount - (int)(_selectedLaunderAmount * feeRate);
 
         // Calculate available capacity remaining
-        int cashRoom = Math.Max(0, 50000 - ViceData.CleanCash);
-        int bankRoom = Math.Max(0, 2500000 - (ViceData.BankBalance + GetTotalPendingBankCash()));
+        int cashRoom = Math.Max(0, ViceData.MAX_CLEAN_CASH - ViceData.CleanCash);
+        int bankRoom = Math.Max(0, ViceData.MAX_BANK_BALANCE - (ViceData.BankBalance + GetTotalPendingBankCash()));
 
         NativeItem infoItem = new NativeItem(
             $"Laundering with {_fences[gangIndex].GangName}",
@@ -641,8 +641,8 @@ public class ViceLaundering : Script
         float feeRate = Math.Max(0.05f, 0.20f - (gangRespect * 0.005f));
 
         // Calculate available capacity remaining
-        int cashRoom = Math.Max(0, 50000 - ViceData.CleanCash);
-        int bankRoom = Math.Max(0, 2500000 - (ViceData.BankBalance + GetTotalPendingBankCash()));
+        int cashRoom = Math.Max(0, ViceData.MAX_CLEAN_CASH - ViceData.CleanCash);
+        int bankRoom = Math.Max(0, ViceData.MAX_BANK_BALANCE - (ViceData.BankBalance + GetTotalPendingBankCash()));
         // Cash payouts may spill into the bank, so their limit is the room in both. Bank transfers
         // can only use bank room.
         int totalRoom = isBankTransfer ? bankRoom : (cashRoom + bankRoom);
@@ -870,7 +870,7 @@ public class ViceLaundering : Script
                     // Room is measured against BankBalance alone, because this transfer is itself
                     // part of the pending total. Credit is clipped to whatever room is left under
                     // the 2,500,000 cap.
-                    int bankRoom = Math.Max(0, 2500000 - ViceData.BankBalance);
+                    int bankRoom = Math.Max(0, ViceData.MAX_BANK_BALANCE - ViceData.BankBalance);
                     int bankChange = Math.Min(pendingCash, bankRoom);
 
                     ViceData.AddBankBalance(bankChange);
@@ -1204,8 +1204,8 @@ public class ViceLaundering : Script
     {
         int pendingGross = GetGangPendingCash(gangIndex);
 
-        int cashRoom = Math.Max(0, 50000 - ViceData.CleanCash);
-        int bankRoom = Math.Max(0, 2500000 - ViceData.BankBalance);
+        int cashRoom = Math.Max(0, ViceData.MAX_CLEAN_CASH - ViceData.CleanCash);
+        int bankRoom = Math.Max(0, ViceData.MAX_BANK_BALANCE - ViceData.BankBalance);
 
         int cashChange = Math.Min(pendingGross, cashRoom);
         int bankChange = Math.Min(pendingGross - cashChange, bankRoom);
