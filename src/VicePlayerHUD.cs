@@ -138,7 +138,7 @@ public class VicePlayerHUD : Script
     private float _timeSinceDamage = 10.0f;
     private float _armorFlashTimer = 0.0f;
     private bool _isArmorVisible = true;
-    private float _internalArmorF = 0.0f;
+    private float _armorRegenAccumulator = 0.0f;
     private bool _vitalsInitialized = false;
     private float _maxO2 = 10.0f;
 
@@ -820,22 +820,22 @@ public class VicePlayerHUD : Script
         {
             // Regen adds max/25 per second, so it refills from empty in about 25 seconds. Example:
             // 1000/25 = 40 per second. Fractions build up until a whole point can be applied.
-            _internalArmorF += ((float)playerArmorMax / 25.0f) * dt;
-            if (_internalArmorF >= 1.0f)
+            _armorRegenAccumulator += ((float)playerArmorMax / 25.0f) * dt;
+            if (_armorRegenAccumulator >= 1.0f)
             {
-                int wholeInc = (int)_internalArmorF;
+                int wholeInc = (int)_armorRegenAccumulator;
                 int newArmor = Math.Min(playerArmorMax, currentArmor + wholeInc);
                 Function.Call(Hash.SET_PED_ARMOUR, player.Handle, newArmor);
                 // The baseline is set to the regenerated value so the rise does not break the
                 // damage timer.
                 _lastArmor = newArmor;
-                _internalArmorF -= wholeInc;
+                _armorRegenAccumulator -= wholeInc;
             }
         }
         else
         {
             // Any damage, or full armour, drops the partial fraction so regen restarts from zero.
-            _internalArmorF = 0.0f;
+            _armorRegenAccumulator = 0.0f;
         }
     }
 
