@@ -370,7 +370,7 @@ public class VicePlayerHUD : Script
         int now = Environment.TickCount;
         // The delta uses wall-clock milliseconds, so every rate here is in real seconds and
         // ignores Game.TimeScale.
-        float dt = (float)(now - _lastTick) / 1000.0f;
+        float dt = (now - _lastTick) / 1000.0f;
         _lastTick = now;
 
         Ped player = Game.Player.Character;
@@ -820,7 +820,7 @@ public class VicePlayerHUD : Script
         {
             // Regen adds max/25 per second, so it refills from empty in about 25 seconds. Example:
             // 1000/25 = 40 per second. Fractions build up until a whole point can be applied.
-            _armorRegenAccumulator += ((float)playerArmorMax / 25.0f) * dt;
+            _armorRegenAccumulator += (playerArmorMax / 25.0f) * dt;
             if (_armorRegenAccumulator >= 1.0f)
             {
                 int wholeInc = (int)_armorRegenAccumulator;
