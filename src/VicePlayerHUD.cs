@@ -104,9 +104,9 @@ public class VicePlayerHUD : Script
     public static float TextOffsetY = 0.035f;
 
     // Economic Limits for Ring calculations
-    public static int MaxCleanCash = 50000;
-    public static int MaxBankBalance = 2500000;
-    public static int MaxDirtyLoot = 125000;
+    public static int MaxCleanCash = ViceData.MAX_CLEAN_CASH;
+    public static int MaxBankBalance = ViceData.MAX_BANK_BALANCE;
+    public static int MaxDirtyLoot = ViceData.MAX_DIRTY_LOOT;
 
     // Money HUD Expand animations & timers
     private bool _moneyExpanded = false;
