@@ -558,25 +558,25 @@ public class ViceWanted2 : Script
                 return;
             }
 
-            // 1. Civilian Intimidation (Aiming at driver twice to halt vehicle)
+            // Civilian Intimidation (Aiming at driver twice to halt vehicle)
             ProcessCivilianDriverIntimidation(player, dt);
 
-            // 2b. Back-reference CCTV warrant recognition (if suspect returns to a known cyber-flagged CCTV)
+            // Back-reference CCTV warrant recognition (if suspect returns to a known cyber-flagged CCTV)
             ProcessCCTVWarrantRecognition(player);
 
-            // 1b. Fixed Traffic Camera Network (Plate-Confirmed Real-Time Scanner)
+            // Fixed Traffic Camera Network (Plate-Confirmed Real-Time Scanner)
             ProcessTrafficCameraNetwork(player, dt);
 
-            // 1c. Search Ambiance (Unit spawning and parking around crime scene)
+            // Search Ambiance (Unit spawning and parking around crime scene)
             ProcessSearchAmbiance(player);
 
-            // 2. Vehicle Plate Scan (Timed verification of reported suspect vehicle)
+            // Vehicle Plate Scan (Timed verification of reported suspect vehicle)
             ProcessVehiclePlateScan(player, dt);
 
-            // 3. Pooled/escaped entity cleanup
+            // Pooled/escaped entity cleanup
             _policeAI.ProcessEntityPoolCleanup(player, _core.ActiveCase);
 
-            // 4. Process Six-Star Response Orchestration
+            // Process Six-Star Response Orchestration
             _sixStarResponse.ProcessTick(_core.FunctionalWantedLevel, _core.DisplayedWantedLevel == 6, player);
 
             // Increment sustained pursuit chase timer (used for 5★ -> 6★ severity scoring)
@@ -779,7 +779,7 @@ public class ViceWanted2 : Script
             }
         }
 
-        // 2. Intermittent Blackout Processor & Visual Rendering
+        // Intermittent Blackout Processor & Visual Rendering
         if (tier == RadarInterferenceTier.Intermittent3Star || tier == RadarInterferenceTier.Intermittent4Star)
         {
             UpdateIntermittentRadarBlackout(tier, ar);
@@ -846,14 +846,14 @@ public class ViceWanted2 : Script
         float centerX = JammerPosX + (w / 2f);
         float centerY = JammerPosY + (h / 2f);
 
-        // 2a. Dark opaque cover layer
+        // Dark opaque cover layer
         Function.Call(Hash.DRAW_RECT, centerX, centerY, w, h, 10, 14, 18, 255);
 
-        // 2b. Slow passing scanline (1400ms cycle period)
+        // Slow passing scanline (1400ms cycle period)
         float scanlineY = (centerY - (h / 2f)) + (float)((Game.GameTime % 1400 / 1400.0) * h);
         Function.Call(Hash.DRAW_RECT, centerX, scanlineY, w, 0.003f, 40, 65, 90, 90);
 
-        // 2c. Solid crimson red hard borders (4 thick edges)
+        // Solid crimson red hard borders (4 thick edges)
         float borderThick = 0.0025f;
         Function.Call(Hash.DRAW_RECT, centerX, centerY - (h / 2f), w, borderThick, 210, 35, 35, 240);
         Function.Call(Hash.DRAW_RECT, centerX, centerY + (h / 2f), w, borderThick, 210, 35, 35, 240);
@@ -864,7 +864,7 @@ public class ViceWanted2 : Script
 
         // (Police blips are hidden by the SET_POLICE_RADAR_BLIPS call while jammed)
 
-        // 2e. Pulsating center red text LEDs
+        // Pulsating center red text LEDs
         float pulse = (float)(0.5 + 0.5 * Math.Sin(Game.GameTime * 0.008f));
         int textAlpha = (int)(170 + (85 * pulse));
 
@@ -2549,10 +2549,10 @@ public class ViceWanted2 : Script
         // With no stars, no observation work runs and no observer is reported.
         if (_core.WantedLevel <= 0) return false;
 
-        // 1. Authoritative aggregate visual observation check
+        // Authoritative aggregate visual observation check
         bool hardVisualContact = _observation.CheckAggregateVisualContact(player, dt, _core.FunctionalWantedLevel, out ObserverType aggregateType, out int observerHandle, out int contactHandleA, out int contactHandleB, out int contactHandleC);
 
-        // 2. Scan nearby air support & detect visual line-of-sight
+        // Scan nearby air support & detect visual line-of-sight
         if (Game.GameTime >= _nextHeliLosScanTime)
         {
             // The helicopter check runs every 350 ms. Only the first police helicopter within 150
@@ -2589,7 +2589,7 @@ public class ViceWanted2 : Script
         Vehicle activeCopHeli = _cachedNearbyHeli;
         bool heliHasClearLOS = _cachedHeliHasClearLOS;
 
-        // 4. Identification unlocks pursuit (meets dual-signal or 1 major profile)
+        // Identification unlocks pursuit (meets dual-signal or 1 major profile)
         int totalMatched = _core.ActiveCase != null ? _core.ActiveCase.GetMatchingEvidenceCount() : 0;
         bool hasMajorProfile = _core.ActiveCase != null && _core.ActiveCase.HasMajorProfileMatch();
 
@@ -2613,7 +2613,7 @@ public class ViceWanted2 : Script
         // Shooting, or aiming a firearm in view, counts as identification even with no evidence.
         bool isIdentified = hasMajorProfile || totalMatched >= 2 || isShootingObservable;
 
-        // 5. Sustained LOS held to reacquire pursuit from Searching
+        // Sustained LOS held to reacquire pursuit from Searching
         bool hasAnyObserver = (hardVisualContact || (activeCopHeli != null && heliHasClearLOS)) &&
                               (_core.InternalState == InternalState.ActivePursuit || isIdentified);
         
