@@ -1218,7 +1218,7 @@ public class ViceWanted2 : Script
         else
         {
             // No active case. Check persistent registered suspect flags in CCTV database
-            if (CCTVDataManager.LoadPersistentSuspect(out int regModel, out bool regFace, out int regTop, out int regLegs, out int regVehHash, out string regVehDesc, out string regPlate))
+            if (CCTVDataManager.LoadPersistentSuspect(out int regCaseId, out bool regFace, out int regTop, out int regLegs, out int regVehHash, out string regVehDesc, out string regPlate))
             {
                 bool match = false;
                 string matchDetails = "";
@@ -2021,8 +2021,8 @@ public class ViceWanted2 : Script
             PruneStaleHandles(_sessionProcessedCorpseHandles);
         }
 
-        Ped[] corpses = World.GetNearbyPeds(player.Position, 80.0f);
-        foreach (var p in corpses)
+        Ped[] nearbyPeds = World.GetNearbyPeds(player.Position, 80.0f);
+        foreach (var p in nearbyPeds)
         {
             if (p == null || !p.Exists() || !p.IsDead || !ViceWantedCore.IsValidHumanPed(p)) continue;
             // A body is counted once for the whole session, and once per case, even if it stays
@@ -2550,7 +2550,7 @@ public class ViceWanted2 : Script
         if (_core.WantedLevel <= 0) return false;
 
         // Authoritative aggregate visual observation check
-        bool hardVisualContact = _observation.CheckAggregateVisualContact(player, dt, _core.FunctionalWantedLevel, out ObserverType aggregateType, out int observerHandle, out int contactHandleA, out int contactHandleB, out int contactHandleC);
+        bool hardVisualContact = _observation.CheckAggregateVisualContact(player, dt, _core.FunctionalWantedLevel, out ObserverType aggregateType, out int observerHandle, out int groundObserverCount, out int vehicleObserverCount, out int heliObserverCount);
 
         // Scan nearby air support & detect visual line-of-sight
         if (Game.GameTime >= _nextHeliLosScanTime)
@@ -2657,7 +2657,7 @@ public class ViceWanted2 : Script
                     _losLostTimer = 0f;
                     _core.SetHudState(WantedState.SolidWhite);
                 }
-                else if (contactHandleA == 0 && contactHandleB == 0 && contactHandleC == 0 && activeCopHeli == null)
+                else if (groundObserverCount == 0 && vehicleObserverCount == 0 && heliObserverCount == 0 && activeCopHeli == null)
                 {
                     // Visual LOS lost. After 6 seconds uninterrupted out of sight, drop into Searching
                     _losLostTimer += dt;
@@ -2677,7 +2677,7 @@ public class ViceWanted2 : Script
                 break;
 
             case InternalState.Searching:
-                bool explosiveExposure = _core.ActiveCase.CurrentlyIdentifiedForPursuit || isShootingObservable;
+                bool identifiedOrShooting = _core.ActiveCase.CurrentlyIdentifiedForPursuit || isShootingObservable;
                 
                 // Counter-Measure Interceptions
                 if (ViceCountermeasures.IsDecoyBeaconActive)
@@ -2693,7 +2693,7 @@ public class ViceWanted2 : Script
 
                 // Helicopter contact resumes pursuit at once. Ground contact needs 1.5 s of
                 // unbroken observation.
-                if ((activeCopHeli != null && heliHasClearLOS) && explosiveExposure)
+                if ((activeCopHeli != null && heliHasClearLOS) && identifiedOrShooting)
                 {
                     _core.SetInternalState(InternalState.ActivePursuit, $"Reacquired by Air Support #{activeCopHeli.Handle}");
                     _core.SetHudState(WantedState.SolidWhite);
@@ -2702,7 +2702,7 @@ public class ViceWanted2 : Script
                     _notifications.Show("PursuitResumed", "Police spotted you again. Pursuit resumed.", ViceWantedNotifications.Priority.High);
                     return true;
                 }
-                else if (hardVisualContact && explosiveExposure)
+                else if (hardVisualContact && identifiedOrShooting)
                 {
                     if (_sustainedLosTimer >= 1.5f)
                     {
@@ -2897,11 +2897,11 @@ public class ViceWanted2 : Script
         Vector3 rearDim = dimMin.GetResult<Vector3>();
         // The trunk point is 0.2 m inside the rear edge of the model and 0.3 m up. The prompt
         // shows within 1.6 m of it.
-        Vector3 trunkOffset = veh.GetOffsetPosition(new Vector3(0.0f, rearDim.Y - 0.2f, 0.3f));
+        Vector3 trunkPos = veh.GetOffsetPosition(new Vector3(0.0f, rearDim.Y - 0.2f, 0.3f));
         
-        if (player.Position.DistanceTo(trunkOffset) < 1.6f)
+        if (player.Position.DistanceTo(trunkPos) < 1.6f)
         {
-            DrawText3D(trunkOffset + new Vector3(0, 0, 0.4f), "[~g~E~w~] Change Outfit (Disguise)");
+            DrawText3D(trunkPos + new Vector3(0, 0, 0.4f), "[~g~E~w~] Change Outfit (Disguise)");
             if (Game.IsControlJustPressed(GTA.Control.Context))
             {
                 Function.Call(Hash.SET_VEHICLE_DOOR_OPEN, veh.Handle, 5, false, false);
