@@ -2838,20 +2838,20 @@ public class ViceWanted2 : Script
     }
 
     /// <summary>Re-establishes pursuit state once a live observer reacquires the suspect.</summary>
-    private void ExecuteSafePursuitReacquisition(ObserverType pType, int pHandle)
+    private void ExecuteSafePursuitReacquisition(ObserverType observerType, int observerHandle)
     {
-        int cId = _core.ActiveCase?.ID ?? 0;
-        Entity ent = Entity.FromHandle(pHandle);
+        int caseId = _core.ActiveCase?.ID ?? 0;
+        Entity ent = Entity.FromHandle(observerHandle);
 
         // No state change unless the observer still exists and is alive.
         if (ent == null || !ent.Exists() || ent.IsDead) return;
 
-        _core.SetInternalState(InternalState.ActivePursuit, $"Reacquired by {pType} #{pHandle}");
+        _core.SetInternalState(InternalState.ActivePursuit, $"Reacquired by {observerType} #{observerHandle}");
         _core.SetHudState(WantedState.SolidWhite);
         _losLostTimer = 0f;
 
         _notifications.Show("PursuitResumed", "Police spotted you. Pursuit resumed.", ViceWantedNotifications.Priority.High);
-        ViceWantedDiagnostics.Log($"[PURSUIT STARTED] Case=#{cId} | Source={pType} | Observer=#{pHandle}", "INFO");
+        ViceWantedDiagnostics.Log($"[PURSUIT STARTED] Case=#{caseId} | Source={observerType} | Observer=#{observerHandle}", "INFO");
     }
 
     // Vehicle wardrobe interaction state
