@@ -17,7 +17,7 @@ public class ViceWanted2 : Script
     public const string StarTextureDict = "VicePoint";
 
     public static int BribeFakeStars = 0;
-    public static int BribeFakeTimer = 0;
+    public static int BribeFakeEndTime = 0;
     
     /// <summary>
     /// True when any of four things holds: this system's displayed level, the game's native wanted
@@ -36,7 +36,7 @@ public class ViceWanted2 : Script
                 return true;
             // After a bribe, this still reports a wanted level for 10 s even though the case is
             // cleared. The HUD uses that to show the fake stars.
-            return Game.GameTime < BribeFakeTimer;
+            return Game.GameTime < BribeFakeEndTime;
         }
     }
 
@@ -127,7 +127,7 @@ public class ViceWanted2 : Script
     {
         BribeFakeStars = stars;
         // The fake stars stay on the HUD for 10 seconds of game time after the bribe.
-        BribeFakeTimer = Game.GameTime + 10000;
+        BribeFakeEndTime = Game.GameTime + 10000;
         
         // The case is cleared first, then the native wanted level. Instance may be null before the
         // script starts, and then only the native level and the fake-star timer change.
@@ -669,7 +669,7 @@ public class ViceWanted2 : Script
             ProcessPendingTrunkClose();
 
             // Level & Evidence HUD rendering
-            bool isFakeBribeActive = Game.GameTime < BribeFakeTimer;
+            bool isFakeBribeActive = Game.GameTime < BribeFakeEndTime;
             // A real displayed level wins over previews. The fake bribe stars are drawn only when
             // the real level is 0.
             if (_core.DisplayedWantedLevel > 0 || ViceMenu.ForceWantedPreview || ViceWeaponHUD.PreviewState == ViceWeaponHUD.WeaponHudPreviewState.WantedOnly || ViceWeaponHUD.PreviewState == ViceWeaponHUD.WeaponHudPreviewState.WantedEvidence || isFakeBribeActive)
