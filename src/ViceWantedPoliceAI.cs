@@ -303,26 +303,26 @@ public class ViceWantedPoliceAI
         // most every 5 s.
         if (wantedLevel == 1 && !policeThreatened && currentState != InternalState.ActivePursuit)
         {
-            for (int i1 = 0; i1 < cops.Count; i1++)
+            for (int i = 0; i < cops.Count; i++)
             {
-                Ped cop1 = cops[i1];
-                Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, cop1.Handle, true);
+                Ped cop = cops[i];
+                Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, cop.Handle, true);
 
-                if (i1 < 2)
+                if (i < 2)
                 {
-                    ExecuteInvestigationTask(cop1, lkp);
+                    ExecuteInvestigationTask(cop, lkp);
                 }
                 else
                 {
-                    if (cop1.IsInVehicle())
+                    if (cop.IsInVehicle())
                     {
-                        int lastTime1;
-                        if (!_lastTaskTimes.TryGetValue(cop1.Handle, out lastTime1) || Game.GameTime - lastTime1 > 5000)
+                        int lastTime;
+                        if (!_lastTaskTimes.TryGetValue(cop.Handle, out lastTime) || Game.GameTime - lastTime > 5000)
                         {
-                            _lastTaskTimes[cop1.Handle] = Game.GameTime;
-                            Function.Call(Hash.CLEAR_PED_TASKS, cop1.Handle);
-                            Function.Call(Hash.SET_VEHICLE_SIREN, cop1.CurrentVehicle.Handle, false);
-                            Function.Call(Hash.TASK_VEHICLE_DRIVE_WANDER, cop1.Handle, cop1.CurrentVehicle.Handle, 15.0f, 786468);
+                            _lastTaskTimes[cop.Handle] = Game.GameTime;
+                            Function.Call(Hash.CLEAR_PED_TASKS, cop.Handle);
+                            Function.Call(Hash.SET_VEHICLE_SIREN, cop.CurrentVehicle.Handle, false);
+                            Function.Call(Hash.TASK_VEHICLE_DRIVE_WANDER, cop.Handle, cop.CurrentVehicle.Handle, 15.0f, 786468);
                         }
                     }
                 }
@@ -490,8 +490,8 @@ public class ViceWantedPoliceAI
             {
                 // This holds a straight distance in metres, so the driver heads for the last known
                 // position until within 25 m and steps out only once nearly stopped, below 2 m/s.
-                float distSq = v.Position.DistanceTo(lkp);
-                if (distSq > 25f)
+                float distToLkp = v.Position.DistanceTo(lkp);
+                if (distToLkp > 25f)
                 {
                     int lastTime;
                     if (!_lastTaskTimes.TryGetValue(cop.Handle, out lastTime) || Game.GameTime - lastTime > 5000)
@@ -887,9 +887,9 @@ public class ViceWantedPoliceAI
         // within 15 m of it, then snapped to a road node if one is found.
         if (!_unitSearchTargets.TryGetValue(cop.Handle, out target) || veh.Position.DistanceTo(target) < 15f)
         {
-            float r = (float)(_aiRand.NextDouble() * Math.PI * 2.0);
+            float angle = (float)(_aiRand.NextDouble() * Math.PI * 2.0);
             float radius = 35f + (float)(_aiRand.NextDouble() * 75.0);
-            Vector3 offset = new Vector3((float)Math.Cos(r) * radius, (float)Math.Sin(r) * radius, 0f);
+            Vector3 offset = new Vector3((float)Math.Cos(angle) * radius, (float)Math.Sin(angle) * radius, 0f);
             Vector3 candidate = actualLead + offset;
             OutputArgument roadCoord = new OutputArgument();
             OutputArgument roadHead = new OutputArgument();
