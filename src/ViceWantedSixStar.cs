@@ -543,8 +543,8 @@ public class ViceWantedSixStar
                     {
                         // IAA units head for a point 2 s ahead along the player's velocity to cut
                         // them off instead of tailing.
-                        GTA.Math.Vector3 predPos = player.IsInVehicle() ? player.CurrentVehicle.Velocity : player.Velocity;
-                        GTA.Math.Vector3 anticipation = player.Position + predPos * 2.0f;
+                        GTA.Math.Vector3 playerVel = player.IsInVehicle() ? player.CurrentVehicle.Velocity : player.Velocity;
+                        GTA.Math.Vector3 anticipation = player.Position + playerVel * 2.0f;
                         Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD,
                             fu.Driver.Handle, fu.Veh.Handle, anticipation.X, anticipation.Y, anticipation.Z,
                             56.0f, 1.0f, fu.Veh.Model.Hash, 786603, 3.0f, true);
@@ -911,15 +911,15 @@ public class ViceWantedSixStar
             // Every grounded barrier vehicle (Lead + Flankers + Backup) gets a holding officer.
             for (int j = 0; j < cordon.BarrierVehicles.Count; j++)
             {
-                GTA.Vehicle assets = cordon.BarrierVehicles[j];
-                if (assets == null || !assets.Exists()) continue;
+                GTA.Vehicle barrierVeh = cordon.BarrierVehicles[j];
+                if (barrierVeh == null || !barrierVeh.Exists()) continue;
                 // The interceptor gets a driver below instead of a foot officer.
-                if (assets == cordon.SecondaryInterceptor) continue;
+                if (barrierVeh == cordon.SecondaryInterceptor) continue;
 
-                GTA.Math.Vector3 off = assets.GetOffsetPosition(
+                GTA.Math.Vector3 postPos = barrierVeh.GetOffsetPosition(
                     new GTA.Math.Vector3(j % 2 == 0 ? 1.8f : -1.8f, -1.2f, 0f));
 
-                GTA.Ped guard = World.CreatePed(m, off);
+                GTA.Ped guard = World.CreatePed(m, postPos);
                 if (guard != null && guard.Exists())
                 {
                     guard.Weapons.Give(wep, 9999, true, true);
@@ -940,8 +940,8 @@ public class ViceWantedSixStar
                     cordon.Officers.Add(new RoadblockOfficer
                     {
                         OfficerPed = guard,
-                        AssociatedVehicle = assets,
-                        PostPosition = off,
+                        AssociatedVehicle = barrierVeh,
+                        PostPosition = postPos,
                         Agency = cordon.Agency,
                         IsAnchor = (j == 0),
                         State = RoadblockOfficerState.HoldingBarrier,
@@ -1015,36 +1015,36 @@ public class ViceWantedSixStar
 
             for (int i = 0; i < cordon.Officers.Count; i++)
             {
-                RoadblockOfficer fa = cordon.Officers[i];
-                GTA.Ped ped = fa.OfficerPed;
+                RoadblockOfficer officer = cordon.Officers[i];
+                GTA.Ped ped = officer.OfficerPed;
                 if (!SafeNative.IsPedAlive(ped)) continue;
 
                 float distToPlayer = ped.Position.DistanceTo(player.Position);
-                float distFromPost = ped.Position.DistanceTo(fa.PostPosition);
+                float distFromPost = ped.Position.DistanceTo(officer.PostPosition);
 
                 if (distToPlayer <= 80f)
                 {
                     // Within 80 m the engagement is re-issued every 3.5 s; outside it the officer
                     // falls back exactly once, on the state change.
-                    if (fa.State != RoadblockOfficerState.EngagingFromCover ||
-                        Game.GameTime - fa.LastTaskUpdateTime > 3500)
+                    if (officer.State != RoadblockOfficerState.EngagingFromCover ||
+                        Game.GameTime - officer.LastTaskUpdateTime > 3500)
                     {
-                        if (fa.State != RoadblockOfficerState.EngagingFromCover)
+                        if (officer.State != RoadblockOfficerState.EngagingFromCover)
                         {
                             ViceWantedDiagnostics.Log($"[FEDERAL AI] Roadblock hold task suspended for combat");
                             ViceWantedDiagnostics.Log($"[FEDERAL AI] Combat target acquired (#{player.Handle})");
                             ViceWantedDiagnostics.Log($"[FEDERAL AI] Engagement task assigned");
                         }
-                        fa.State = RoadblockOfficerState.EngagingFromCover;
-                        fa.LastTaskUpdateTime = Game.GameTime;
+                        officer.State = RoadblockOfficerState.EngagingFromCover;
+                        officer.LastTaskUpdateTime = Game.GameTime;
 
                         Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, ped.Handle, false);
-                        if (fa.IsAnchor)
+                        if (officer.IsAnchor)
                         {
                             Function.Call(Hash.SET_PED_COMBAT_MOVEMENT, ped.Handle, 1);
                             Function.Call(Hash.TASK_COMBAT_PED, ped.Handle, player.Handle, 0, 16);
                         }
-                        else if (fa.Agency == ResponseAgency.TacticalNOOSE)
+                        else if (officer.Agency == ResponseAgency.TacticalNOOSE)
                         {
                             Function.Call(Hash.SET_PED_COMBAT_MOVEMENT, ped.Handle, 2);
                             Function.Call(Hash.TASK_COMBAT_PED, ped.Handle, player.Handle, 0, 16);
@@ -1056,17 +1056,17 @@ public class ViceWantedSixStar
                         }
                     }
                 }
-                else if (fa.State != RoadblockOfficerState.HoldingBarrier)
+                else if (officer.State != RoadblockOfficerState.HoldingBarrier)
                 {
-                    fa.State = RoadblockOfficerState.HoldingBarrier;
-                    fa.LastTaskUpdateTime = Game.GameTime;
+                    officer.State = RoadblockOfficerState.HoldingBarrier;
+                    officer.LastTaskUpdateTime = Game.GameTime;
                     Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, ped.Handle, true);
                     // An officer more than 8 m from post walks back; otherwise it takes cover from
                     // the player's current position.
                     if (distFromPost > 8.0f)
                     {
                         Function.Call(Hash.TASK_GO_TO_COORD_ANY_MEANS,
-                            ped.Handle, fa.PostPosition.X, fa.PostPosition.Y, fa.PostPosition.Z,
+                            ped.Handle, officer.PostPosition.X, officer.PostPosition.Y, officer.PostPosition.Z,
                             2.0f, 0, 0, 786603, 0.5f);
                     }
                     else
@@ -1104,12 +1104,12 @@ public class ViceWantedSixStar
                         GTA.Math.Vector3 spawnPos = player.Position + player.ForwardVector * 280f + player.RightVector * 16f;
                         GTA.Native.OutputArgument posArg = new GTA.Native.OutputArgument();
                         GTA.Native.OutputArgument headArg = new GTA.Native.OutputArgument();
-                        bool nextRoad = Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING,
+                        bool foundRoad = Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING,
                             spawnPos.X, spawnPos.Y, spawnPos.Z, posArg, headArg, 1, 3.0f, 0.0f);
-                        if (nextRoad) spawnPos = posArg.GetResult<GTA.Math.Vector3>();
+                        if (foundRoad) spawnPos = posArg.GetResult<GTA.Math.Vector3>();
 
                         Function.Call(Hash.CLEAR_AREA_OF_VEHICLES, spawnPos.X, spawnPos.Y, spawnPos.Z, 8.0f, false, false, false, false, false);
-                        GTA.Vehicle v = World.CreateVehicle(rs[0], spawnPos, nextRoad ? headArg.GetResult<float>() : 0f);
+                        GTA.Vehicle v = World.CreateVehicle(rs[0], spawnPos, foundRoad ? headArg.GetResult<float>() : 0f);
                         if (v != null && v.Exists())
                         {
                             GTA.Ped d = World.CreatePed(rs[1], spawnPos);
@@ -1154,10 +1154,10 @@ public class ViceWantedSixStar
                 // rammer-to-target line, so the driver keeps speed through the impact instead of
                 // stopping on it.
                 GTA.Math.Vector3 aim   = pred + (pred - _activeRammerVeh.Position).Normalized * 30f;
-                float            aSpd  = tier >= 5 ? 58.0f : 48.0f;
+                float            ramSpeed = tier >= 5 ? 58.0f : 48.0f;
                 Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD,
                     _activeRammerDriver.Handle, _activeRammerVeh.Handle,
-                    aim.X, aim.Y, aim.Z, aSpd, 1.0f,
+                    aim.X, aim.Y, aim.Z, ramSpeed, 1.0f,
                     _activeRammerVeh.Model.Hash, 786603, 1.0f, true);
                 // Ram retries: 3.5 s at 5★ and above, 5.5 s at 4★.
                 _nextRamAttemptTime = Game.GameTime + (tier >= 5 ? 3500 : 5500);
@@ -1453,8 +1453,8 @@ public class ViceWantedSixStar
             ArmedHeliUnit u = _armedAirUnits[i];
             // With force set, every unit is released whatever its state; otherwise only units with
             // a lost aircraft or pilot are released.
-            bool lostHeli = force || u.Heli == null || !u.Heli.Exists() || !u.Heli.IsDriveable || u.Pilot == null || !u.Pilot.Exists() || u.Pilot.IsDead;
-            if (lostHeli)
+            bool shouldRelease = force || u.Heli == null || !u.Heli.Exists() || !u.Heli.IsDriveable || u.Pilot == null || !u.Pilot.Exists() || u.Pilot.IsDead;
+            if (shouldRelease)
             {
                 if (u.Crew != null)
                     for (int j = 0; j < u.Crew.Count; j++)
