@@ -686,10 +686,9 @@ public class ViceWantedSixStar
         for (int i = 0; i < _activeCordons.Count; i++)
             if (targetPos.DistanceTo(_activeCordons[i].Position) < 150f) return;
 
-        int uid = _nextUnitId++;
         RoadblockCordon cordon = new RoadblockCordon
         {
-            UnitId   = uid,
+            UnitId   = _nextUnitId++,
             Tier     = tier,
             Position = targetPos,
             EscortActivated = false,
@@ -1536,12 +1535,10 @@ public class ViceWantedSixStar
             ? player.CurrentVehicle.Velocity.Normalized 
             : player.ForwardVector.Normalized;
 
-        GTA.Math.Vector3 ahead = forwardDir;
-
         // Uniform distance in [minDist, maxDist); for example, 240 + 0.5 × 160 = 320 m ahead along
         // the travel direction.
         float distance = minDist + (float)(_rand.NextDouble() * (maxDist - minDist));
-        GTA.Math.Vector3 candidate = player.Position + ahead * distance;
+        GTA.Math.Vector3 candidate = player.Position + forwardDir * distance;
 
         GTA.Native.OutputArgument pos  = new GTA.Native.OutputArgument();
         GTA.Native.OutputArgument head = new GTA.Native.OutputArgument();
