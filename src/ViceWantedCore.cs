@@ -546,8 +546,7 @@ public class ViceWantedCore
         // vehicle was identified.
         if (ActiveCase.CCTVCaptured)
         {
-            bool isMatch = ActiveCase.FaceIdentified || ActiveCase.VehicleIdentified;
-            if (isMatch)
+            if (ActiveCase.FaceIdentified || ActiveCase.VehicleIdentified)
             {
                 CCTVDataManager.SavePersistentSuspect(ActiveCase);
             }
