@@ -73,13 +73,13 @@ public class ViceWantedMasterToggle : Script
         // 40/1080 ≈ 0.037 tall and ≈ 0.021 wide.
         float starHeight = (ViceWanted2.StarSizePx / 1080f);
         float spacing   = ViceWanted2.StarSpacingPx / 1080f / aspectRatio; // Compensate spacing for the screen aspect ratio
-        float v270Y     = ViceWanted2.StarPosY;
+        float starY     = ViceWanted2.StarPosY;
 
         for (int i = 0; i < 6; i++)
         {
             // Stars run right to left from StarPosX, so star 0 is the rightmost and fills first.
             float finalX = ViceWanted2.StarPosX - (i * spacing);
-            float finalY = v270Y;
+            float finalY = starY;
 
             // 1. Always draw the translucent background star layer
             Function.Call(Hash.DRAW_SPRITE, 
