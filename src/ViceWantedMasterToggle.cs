@@ -63,7 +63,7 @@ public class ViceWantedMasterToggle : Script
         }
 
         // Hides vanilla wanted stars so they don't overlap
-        Function.Call(Hash.HIDE_HUD_COMPONENT_THIS_FRAME, (int)HUD_COMPONENT_WANTED_STARS);
+        Function.Call(Hash.HIDE_HUD_COMPONENT_THIS_FRAME, HUD_COMPONENT_WANTED_STARS);
 
         float aspectRatio = Function.Call<float>(Hash.GET_ASPECT_RATIO, false);
 
