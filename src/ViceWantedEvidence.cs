@@ -208,14 +208,14 @@ public class ViceWantedEvidence
         if (activeCase == null) return;
 
         // Face Sync
-        bool isUnmasked = GTA.Native.Function.Call<int>(Hash.GET_PED_DRAWABLE_VARIATION, player.Handle, 1) != 0 || ViceCountermeasures.IsGhostMaskActive;
+        bool isFaceHidden = GTA.Native.Function.Call<int>(Hash.GET_PED_DRAWABLE_VARIATION, player.Handle, 1) != 0 || ViceCountermeasures.IsGhostMaskActive;
         if (activeCase.FaceIdentified)
         {
-            if (isUnmasked && activeCase.CurrentFaceMatch)
+            if (isFaceHidden && activeCase.CurrentFaceMatch)
             {
                 activeCase.CurrentFaceMatch = false;
             }
-            else if (!isUnmasked && !activeCase.CurrentFaceMatch)
+            else if (!isFaceHidden && !activeCase.CurrentFaceMatch)
             {
                 activeCase.CurrentFaceMatch = true;
             }
