@@ -18,7 +18,7 @@ public class ViceWantedEvidence
         // on the same tick it runs out.
         ProcessFirearmReportTimeout(activeCase);
 
-        // 1. CCTV Proximity Check
+        // CCTV Proximity Check
         string camName;
         // Camera capture needs no officer in sight, so it runs before the observer check and
         // counts at most once per case.
