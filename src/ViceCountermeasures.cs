@@ -401,9 +401,9 @@ public class ViceCountermeasures : Script
             case "ghostmask":
                 dev.ActiveTimer = DURATION_GHOST_MASK;
                 dev.CooldownTimer = COOLDOWN_GHOST_MASK;
-                var lp = ViceWanted2.Instance?.GetActiveCase();
+                var activeCase = ViceWanted2.Instance?.GetActiveCase();
                 // Clears the face match on the active case, looked up again through Instance.
-                if (lp != null) ViceWanted2.Instance.GetActiveCase().CurrentFaceMatch = false;
+                if (activeCase != null) ViceWanted2.Instance.GetActiveCase().CurrentFaceMatch = false;
                 Notification.Show("~b~Ghost Mask Active:~s~ Facial recognition signature suppressed for 30s.");
                 break;
 
