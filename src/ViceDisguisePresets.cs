@@ -145,15 +145,15 @@ public static class ViceDisguisePresets
         }
 
         // Randomize Hair (Comp 2)
-        int maxProps = Function.Call<int>(Hash.GET_NUMBER_OF_PED_DRAWABLE_VARIATIONS, player.Handle, 2);
-        if (maxProps > 1)
+        int maxHair = Function.Call<int>(Hash.GET_NUMBER_OF_PED_DRAWABLE_VARIATIONS, player.Handle, 2);
+        if (maxHair > 1)
         {
-            int currentProp = Function.Call<int>(Hash.GET_PED_DRAWABLE_VARIATION, player.Handle, 2);
-            int selectedProp = _rnd.Next(0, maxProps);
+            int currentHair = Function.Call<int>(Hash.GET_PED_DRAWABLE_VARIATION, player.Handle, 2);
+            int selectedHair = _rnd.Next(0, maxHair);
             // Steps once past the current hair, wrapping to 0, so the look always changes when
             // more than one variation exists.
-            if (selectedProp == currentProp) selectedProp = (selectedProp + 1) % maxProps;
-            SetComponentSafely(player, 2, selectedProp, 0);
+            if (selectedHair == currentHair) selectedHair = (selectedHair + 1) % maxHair;
+            SetComponentSafely(player, 2, selectedHair, 0);
         }
 
         ViceWantedDiagnostics.Log($"[DISGUISE APPLIED] Preset='{outfit.Name}' Mask={selectedMask} Top={outfit.Top} Legs={outfit.Legs} on Ped={currentModel}", "INFO");
