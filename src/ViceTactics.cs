@@ -363,8 +363,8 @@ public class ViceTactics : Script
         switch (_pendingServiceType)
         {
             case "decoy":
-                Ped spawnPlayer = Game.Player.Character;
-                Vehicle[] nearbyVehs = World.GetNearbyVehicles(spawnPlayer.Position, 250f);
+                Ped player = Game.Player.Character;
+                Vehicle[] nearbyVehs = World.GetNearbyVehicles(player.Position, 250f);
                 Vehicle decoyVeh = null;
                 Ped decoyPed = null;
 
@@ -378,7 +378,7 @@ public class ViceTactics : Script
                         Ped driver = v.Driver;
                         // The driver must be alive, not law enforcement and not the player. Parked
                         // or empty cars are skipped because they have no driver to chase.
-                        if (driver != null && driver.Exists() && !driver.IsDead && !ViceWantedCore.IsLawEnforcement(driver) && driver != spawnPlayer)
+                        if (driver != null && driver.Exists() && !driver.IsDead && !ViceWantedCore.IsLawEnforcement(driver) && driver != player)
                         {
                             decoyVeh = v;
                             decoyPed = driver;
