@@ -296,18 +296,18 @@ public class ViceTactics : Script
             return;
         }
 
-        int intercepted = _rnd.Next(0, 100);
+        int traceRoll = _rnd.Next(0, 100);
         bool burnerCompromised = false;
 
         // At 4 or more stars a trace can happen from 40% risk, with a 65% chance. Below 4 stars it
         // needs 80% risk, with a 40% chance. Below those thresholds the phone can never burn.
         if (_pendingWantedAtCall >= 4)
         {
-            if (ViceData.DispatcherRiskLevel >= 40f && intercepted < 65) burnerCompromised = true;
+            if (ViceData.DispatcherRiskLevel >= 40f && traceRoll < 65) burnerCompromised = true;
         }
         else
         {
-            if (ViceData.DispatcherRiskLevel >= 80f && intercepted < 40) burnerCompromised = true;
+            if (ViceData.DispatcherRiskLevel >= 80f && traceRoll < 40) burnerCompromised = true;
         }
 
         if (burnerCompromised)
