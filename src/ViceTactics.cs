@@ -892,7 +892,7 @@ public class ViceTactics : Script
         {
             Vehicle nearVeh = World.GetClosestVehicle(player.Position, 4.5f);
             // Only vehicles with a lock state beyond plain Unlocked can be bypassed.
-            if (nearVeh != null && nearVeh.Exists() && (int)nearVeh.LockStatus > (int)VehicleLockStatus.Unlocked)
+            if (nearVeh != null && nearVeh.Exists() && nearVeh.LockStatus > VehicleLockStatus.Unlocked)
             {
                 // The prompt shows only while the player owns at least one kit.
                 DrawText3D(nearVeh.Position + new Vector3(0, 0, 1.0f), $"[~g~E~w~] Use Bypass Kit");
