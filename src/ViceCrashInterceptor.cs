@@ -4,7 +4,6 @@ using GTA;
 using GTA.Math;
 using GTA.Native;
 using GTA.UI;
-using Unknown = GTA.Native.Hash;
 
 /// <summary>
 /// ViceCrashInterceptor: Black-box telemetry & diagnostic layer.

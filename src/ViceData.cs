@@ -6,7 +6,6 @@ using GTA;
 using GTA.Math;
 using GTA.Native;
 using GTA.UI;
-using Self = GTA.Native.Hash;
 
 public static class ViceData
 {
@@ -57,7 +56,7 @@ public static class ViceData
 
     // Corrupt LS Dispatcher State Machine
     public static DispatcherState DispatcherContactState = DispatcherState.NoCorruptDispatcher;
-    public static float DispatcherRiskLevel = 0.0f; // 0.0 (calm) to 1.0 (max heat)
+    public static float DispatcherRiskLevel = 0.0f; // 0 (calm) to 100 (max heat)
 
     public static readonly string[] FictionalSenders = new string[] {
         "ViceHash Holdings LLC",

@@ -57,7 +57,7 @@ public class ViceLaundering : Script
     {
         int playerGroup = Function.Call<int>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, player.Handle);
 
-        // 1. Force strong mutual friendliness: 0 is Companion (no combat)
+        // Force strong mutual friendliness: 0 is Companion (no combat)
         for (int i = 0; i < GangRelationshipHashes.Length; i++)
         {
             // Companion is set both ways and reapplied every tick. The player's group may change,
