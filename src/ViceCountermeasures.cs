@@ -402,14 +402,13 @@ public class ViceCountermeasures : Script
                 dev.ActiveTimer = DURATION_GHOST_MASK;
                 dev.CooldownTimer = COOLDOWN_GHOST_MASK;
                 var activeCase = ViceWanted2.Instance?.GetActiveCase();
-                // Clears the face match on the active case, looked up again through Instance.
-                if (activeCase != null) ViceWanted2.Instance.GetActiveCase().CurrentFaceMatch = false;
+                if (activeCase != null) activeCase.CurrentFaceMatch = false;
                 Notification.Show("~b~Ghost Mask Active:~s~ Facial recognition signature suppressed for 30s.");
                 break;
 
             case "decoy":
                 dev.ActiveTimer = DURATION_DECOY_BEACON;
-                dev.CooldownTimer = DURATION_DECOY_BEACON;
+                dev.CooldownTimer = COOLDOWN_DECOY_BEACON;
                 DecoyLeadPosition = CalculateDecoyPosition(player);
                 // As with the spoofer, any previous decoy blip is removed before a new one is
                 // created.

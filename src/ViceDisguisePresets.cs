@@ -4,7 +4,6 @@ using GTA;
 using GTA.Math;
 using GTA.Native;
 using GTA.UI;
-using Self = GTA.Native.Hash;
 
 /// <summary>
 /// Component drawable and texture indices for one outfit; SetComponentSafely clamps them to what

@@ -558,7 +558,7 @@ public class ViceWanted2 : Script
                 return;
             }
 
-            // Civilian Intimidation (Aiming at driver twice to halt vehicle)
+            // Civilian Intimidation (Aiming at a driver for 2 s halts the vehicle)
             ProcessCivilianDriverIntimidation(player, dt);
 
             // Back-reference CCTV warrant recognition (if suspect returns to a known cyber-flagged CCTV)
