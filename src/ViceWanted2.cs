@@ -273,7 +273,7 @@ public class ViceWanted2 : Script
     private readonly List<Blip> _cctvBlips = new List<Blip>();
     private readonly List<Blip> _trafficBlips = new List<Blip>();
 
-    private string _activeTrafficCamScanning = string.Empty;
+    private string _scanningTrafficCamName = string.Empty;
     private readonly HashSet<int> _processedDestroyedVehicleHandles = new HashSet<int>();
 
     private int _nextCorpseHandlePruneTime = 0;
@@ -1090,7 +1090,7 @@ public class ViceWanted2 : Script
         if (ViceCountermeasures.IsSignalJammerActive || ViceCountermeasures.IsPlateScramblerActive)
         {
             _trafficPlateScanTimer = 0f;
-            _activeTrafficCamScanning = string.Empty;
+            _scanningTrafficCamName = string.Empty;
             return;
         }
 
@@ -1098,7 +1098,7 @@ public class ViceWanted2 : Script
         if (!playerInVehicle || _core.ActiveCase == null || !_core.ActiveCase.VehicleIdentified)
         {
             _trafficPlateScanTimer = 0f;
-            _activeTrafficCamScanning = string.Empty;
+            _scanningTrafficCamName = string.Empty;
             return;
         }
 
@@ -1115,7 +1115,7 @@ public class ViceWanted2 : Script
         if (!isKnownVehicle)
         {
             _trafficPlateScanTimer = 0f;
-            _activeTrafficCamScanning = string.Empty;
+            _scanningTrafficCamName = string.Empty;
             return;
         }
 
@@ -1127,9 +1127,9 @@ public class ViceWanted2 : Script
         {
             // Entering a different camera's zone restarts the 4.5 s read. The plate has to stay in
             // one zone for the whole read.
-            if (_activeTrafficCamScanning != camName)
+            if (_scanningTrafficCamName != camName)
             {
-                _activeTrafficCamScanning = camName;
+                _scanningTrafficCamName = camName;
                 _trafficPlateScanTimer = 4.5f;
                 _notifications.Show("TrafficCamAlert", "Traffic camera spotted your vehicle.", ViceWantedNotifications.Priority.Low);
             }
@@ -1157,7 +1157,7 @@ public class ViceWanted2 : Script
         }
         else
         {
-            _activeTrafficCamScanning = string.Empty;
+            _scanningTrafficCamName = string.Empty;
             _trafficPlateScanTimer = 0f;
         }
     }

@@ -1356,9 +1356,9 @@ public class ViceWantedSixStar
 
         // Per-tier cap on armed support helicopters
         int armedCap = tier >= 6 ? 4 : tier == 5 ? 3 : tier == 4 ? 2 : 1;
-        for (int au = 0; au < _armedAirUnits.Count; au++)
+        for (int i = 0; i < _armedAirUnits.Count; i++)
         {
-            ArmedHeliUnit u = _armedAirUnits[au];
+            ArmedHeliUnit u = _armedAirUnits[i];
             if (u.Heli == null || !u.Heli.Exists() || u.Pilot == null || !SafeNative.IsPedAlive(u.Pilot)) continue;
             if (playerInVeh) continue;
             // Re-assert the chase on the player every ~4 s.
