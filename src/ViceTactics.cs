@@ -144,6 +144,50 @@ public class ViceTactics : Script
         ViceLogger.Flush();
     }
 
+    /// <summary>Ends the spoof: the decoy and its car are released, the officers unblocked and the player no longer ignored.</summary>
+    private void EndDecoySpoof()
+    {
+        // Zeroing the end time first means the spoof ends only once.
+        _decoyEndTime = 0;
+        
+        Ped decoy = Entity.FromHandle(_decoyPedHandle) as Ped;
+        if (decoy != null && decoy.Exists())
+        {
+            // The mission flag is dropped on both the decoy and its car so the game can
+            // clean them up normally.
+            Function.Call(Hash.SET_ENTITY_AS_MISSION_ENTITY, decoy.Handle, false, true);
+            decoy.MarkAsNoLongerNeeded();
+            if (decoy.IsInVehicle())
+            {
+                Function.Call(Hash.SET_ENTITY_AS_MISSION_ENTITY, decoy.CurrentVehicle.Handle, false, true);
+                decoy.CurrentVehicle.MarkAsNoLongerNeeded();
+            }
+        }
+        _decoyPedHandle = 0;
+
+        Ped playerObj = Game.Player.Character;
+        Ped[] nearbyCops = World.GetNearbyPeds(playerObj.Position, 250f);
+        
+        for (int i = 0; i < nearbyCops.Length; i++)
+        {
+            Ped cop = nearbyCops[i];
+            if (cop != null && cop.Exists() && ViceWantedCore.IsLawEnforcement(cop))
+            {
+                // This undoes the event blocking applied during the spoof. The nearby scan
+                // is redone because officers may have moved since.
+                Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, cop.Handle, false);
+            }
+        }
+        _decoyTaskedCops.Clear();
+        Function.Call(Hash.SET_POLICE_IGNORE_PLAYER, Game.Player.Handle, false);
+
+        if (_decoyBlip != null)
+        {
+            if (_decoyBlip.Exists()) _decoyBlip.Delete();
+            _decoyBlip = null;
+        }
+    }
+
     public static void LogDispatcher(string tag, string message)
     {
         // The line is timestamped to the millisecond with local time and ends with its own
@@ -789,66 +833,13 @@ public class ViceTactics : Script
                     // If the decoy dies or despawns early, the spoof ends at once. What is left of
                     // the decoy and its car is released, and the officers and the player are let
                     // go as on expiry.
-                    _decoyEndTime = 0;
-                    _decoyPedHandle = 0;
-                    if (decoy != null && decoy.Exists())
-                    {
-                        if (decoy.IsInVehicle()) decoy.CurrentVehicle.MarkAsNoLongerNeeded();
-                        decoy.MarkAsNoLongerNeeded();
-                    }
-                    foreach (Ped cop in World.GetNearbyPeds(Game.Player.Character.Position, 250f))
-                        if (cop != null && cop.Exists() && ViceWantedCore.IsLawEnforcement(cop)) Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, cop.Handle, false);
-                    Function.Call(Hash.SET_POLICE_IGNORE_PLAYER, Game.Player.Handle, false);
-                    _decoyTaskedCops.Clear();
-                    if (_decoyBlip != null)
-                    {
-                        if (_decoyBlip.Exists()) _decoyBlip.Delete();
-                        _decoyBlip = null;
-                    }
+                    EndDecoySpoof();
                     Notification.Show("~y~Spoof Ended:~s~ The decoy target was eliminated or lost.");
                 }
             }
             else
             {
-                // Zeroing the end time first means this expiry branch runs only once.
-                _decoyEndTime = 0;
-                
-                Ped decoy = Entity.FromHandle(_decoyPedHandle) as Ped;
-                if (decoy != null && decoy.Exists())
-                {
-                    // The mission flag is dropped on both the decoy and its car so the game can
-                    // clean them up normally.
-                    Function.Call(Hash.SET_ENTITY_AS_MISSION_ENTITY, decoy.Handle, false, true);
-                    decoy.MarkAsNoLongerNeeded();
-                    if (decoy.IsInVehicle())
-                    {
-                        Function.Call(Hash.SET_ENTITY_AS_MISSION_ENTITY, decoy.CurrentVehicle.Handle, false, true);
-                        decoy.CurrentVehicle.MarkAsNoLongerNeeded();
-                    }
-                }
-                _decoyPedHandle = 0;
-
-                Ped playerObj = Game.Player.Character;
-                Ped[] nearbyCops = World.GetNearbyPeds(playerObj.Position, 250f);
-                
-                for (int i = 0; i < nearbyCops.Length; i++)
-                {
-                    Ped cop = nearbyCops[i];
-                    if (cop != null && cop.Exists() && ViceWantedCore.IsLawEnforcement(cop))
-                    {
-                        // This undoes the event blocking applied during the spoof. The nearby scan
-                        // is redone because officers may have moved since.
-                        Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, cop.Handle, false);
-                    }
-                }
-                _decoyTaskedCops.Clear();
-                Function.Call(Hash.SET_POLICE_IGNORE_PLAYER, Game.Player.Handle, false);
-
-                if (_decoyBlip != null)
-                {
-                    if (_decoyBlip.Exists()) _decoyBlip.Delete();
-                    _decoyBlip = null;
-                }
+                EndDecoySpoof();
                 Notification.Show("~y~Spoof Expired:~s~ Police dispatch realized the error. Reacquiring real suspect.");
             }
         }
